@@ -3,6 +3,7 @@ using System.Data.Common;
 using System.Security.Cryptography;
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Storage;
 using GarveRia.Data.Entities;
 
 namespace GarveRia.Data.Context;
@@ -1212,7 +1213,7 @@ END;
             // credits.
             career.TotalCreditos = (await _context.Materias
                 .Where(x => x.CarreraId == career.CarreraId && x.Activa)
-                .SumAsync(x => x.Creditos)).GetValueOrDefault();
+                .SumAsync(x => (int?)x.Creditos)) ?? 0;
         }
 
         // Only the newest active period, by start date and then by id, stays active. Every other
