@@ -215,7 +215,7 @@ public sealed class BecaService : IBecaService
         var query = _context.Estudiantes
             .AsNoTracking()
             .Include(x => x.Carrera)
-            .Where(x => x.Activo && x.EstadoAcademico == "Activo");
+            .Where(x => x.EstadoAcademico == "Activo");
 
         if (careerId > 0)
         {
@@ -229,7 +229,7 @@ public sealed class BecaService : IBecaService
                 x.Matricula.ToUpper().Contains(search) ||
                 x.Nombres.ToUpper().Contains(search) ||
                 x.Apellidos.ToUpper().Contains(search) ||
-                (x.Identificacion != null && x.Identificacion.Contains(search)));
+                (x.Documento != null && x.Documento.Contains(search)));
         }
 
         var students = await query
@@ -298,8 +298,8 @@ public sealed class BecaService : IBecaService
             FechaSolicitud = now,
             Estado = program.RequiereAprobacion ? "Pendiente" : "Aprobada",
             UsuarioSolicitanteId = userId,
-            Observaciones = string.IsNullOrWhiteSpace(dto.Observaciones) ? null : dto.Observaciones.Trim(),
-            MotivoSolicitud = string.IsNullOrWhiteSpace(dto.MotivoSolicitud) ? null : dto.MotivoSolicitud.Trim()
+            Observaciones = string.IsNullOrWhiteSpace(dto.Observaciones) ? string.Empty : dto.Observaciones.Trim(),
+            MotivoSolicitud = string.IsNullOrWhiteSpace(dto.MotivoSolicitud) ? string.Empty : dto.MotivoSolicitud.Trim()
         };
 
         // Programs that do not need approval are approved on creation, with the requesting user

@@ -27,7 +27,7 @@ public interface IBecaService
         string? filtro = null,
         string? estado = null);
 
-    Task<BecaDetalleDto> ObtenerDetalleAsync(int asignacionId);
+    Task<BecaDetalleDto?> ObtenerDetalleAsync(int asignacionId);
 
     /// <summary>
     /// Assignments move through approve, reject or cancel; rejection and cancellation require a

@@ -13,7 +13,7 @@ public interface ICobranzaService
         string? filtro = null,
         string? nivelRiesgo = null);
 
-    Task<EstadoCuentaDetalleDto> ObtenerEstadoCuentaAsync(int estudianteId);
+    Task<EstadoCuentaDetalleDto?> ObtenerEstadoCuentaAsync(int estudianteId);
 
     Task<List<AlertaCobranzaDto>> ObtenerAlertasAsync();
 

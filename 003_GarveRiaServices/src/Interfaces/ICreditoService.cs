@@ -21,7 +21,7 @@ public interface ICreditoService
 
     Task<CreditoResumenDto> ObtenerResumenAsync();
 
-    Task<CreditoDetalleDto> ObtenerDetalleAsync(int creditoId);
+    Task<CreditoDetalleDto?> ObtenerDetalleAsync(int creditoId);
 
     Task AprobarAsync(int creditoId);
 
