@@ -95,11 +95,11 @@ public class AuthService(AppDbContext context) : IAuthService
         if (string.IsNullOrWhiteSpace(userName) || string.IsNullOrEmpty(password))
             return new AuthResult(false, "Debe ingresar el usuario y la contraseña.", false);
 
-        // Comparison is case-insensitive: the input is upper-cased here and the column is
-        // upper-cased in the query.
+        // Comparison is case-insensitive: both sides are upper-cased here, in .NET, because
+        // SQLite's upper() only changes ASCII letters (ñ, á…).
         var normalizedUserName = userName.ToUpperInvariant();
-        var user = await context.Usuarios.FirstOrDefaultAsync(x =>
-            x.UsuarioLogin.ToUpper() == normalizedUserName && x.Activo);
+        var user = await context.Usuarios.AsAsyncEnumerable().FirstOrDefaultAsync(x =>
+            x.UsuarioLogin.ToUpperInvariant() == normalizedUserName && x.Activo);
 
         if (user is null || string.IsNullOrWhiteSpace(user.PasswordHash))
             return new AuthResult(false, "Usuario o contraseña incorrectos.", false);
@@ -149,7 +149,7 @@ public class AuthService(AppDbContext context) : IAuthService
 
         var normalizedUserName = userName.ToUpperInvariant();
         // This lookup does not filter on Activo, unlike LoginAsync.
-        var user = await context.Usuarios.FirstOrDefaultAsync(x => x.UsuarioLogin.ToUpper() == normalizedUserName);
+        var user = await context.Usuarios.AsAsyncEnumerable().FirstOrDefaultAsync(x => x.UsuarioLogin.ToUpperInvariant() == normalizedUserName);
         if (user is null)
             throw new InvalidOperationException("No se encontró el usuario indicado.");
 
