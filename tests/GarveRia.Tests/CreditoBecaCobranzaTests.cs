@@ -1,6 +1,7 @@
 using GarveRia.Data.Context;
 using GarveRia.Data.Entities;
 using GarveRia.Data.Runtime;
+using GarveRia.Security.Services;
 using GarveRia.Services.DTOs;
 using GarveRia.Services.Implementations;
 using Microsoft.EntityFrameworkCore;
@@ -26,10 +27,10 @@ public class CreditoBecaCobranzaTests
         {
             var world = new World { Db = await TestDb.CreateAsync() };
             await using var context = world.Db.NewContext();
-            var admin = new Usuario { NombreCompleto = "Ana Admin", UsuarioLogin = "admin" };
-            context.Usuarios.Add(admin);
-            await context.SaveChangesAsync();
-            world.Session.Start(admin.UsuarioId, admin.UsuarioLogin, admin.NombreCompleto);
+            var auth = new AuthService(context);
+            await auth.CreateInitialAdministratorAsync("Ana Admin", "admin", "Clave-Segura-2025");
+            var login = await auth.LoginAsync("admin", "Clave-Segura-2025");
+            world.Session.Start(login.UserId!.Value, login.UserName, login.FullName);
 
             var carreraId = await context.Carreras.Select(x => x.CarreraId).FirstAsync();
             var periodoId = await context.PeriodosAcademicos.Select(x => x.PeriodoAcademicoId).FirstAsync();
