@@ -15,7 +15,7 @@ public interface IHistorialAcademicoService
     Task<HistorialResumenGeneralDto> ObtenerResumenGeneralAsync(
         int? periodoAcademicoId = null);
 
-    Task<HistorialEstudianteDetalleDto> ObtenerDetalleEstudianteAsync(
+    Task<HistorialEstudianteDetalleDto?> ObtenerDetalleEstudianteAsync(
         int estudianteId,
         int? periodoAcademicoId = null);
 
