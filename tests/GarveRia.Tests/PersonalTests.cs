@@ -1,0 +1,249 @@
+using System.Globalization;
+using System.IO.Compression;
+using System.Security.Cryptography;
+using System.Text.Json;
+using GarveRia.Data.Context;
+using GarveRia.Data.Entities;
+using GarveRia.Data.Runtime;
+using GarveRia.Services.DTOs;
+using GarveRia.Services.Implementations;
+using Microsoft.EntityFrameworkCore;
+using Xunit;
+
+namespace GarveRia.Tests;
+
+public class PersonalTests
+{
+    private static UserSessionContext SignedIn()
+    {
+        var session = new UserSessionContext();
+        session.Start(1, "admin", "Administradora");
+        return session;
+    }
+
+    /// <summary>A student of the seeded career enrolled ("Inscrita") in the active period in every seeded subject.</summary>
+    private static async Task<(Estudiante Student, Dictionary<string, int> HistoryIds)> SeedEnrolledStudentAsync(AppDbContext context)
+    {
+        var carrera = await context.Carreras.OrderBy(x => x.CarreraId).FirstAsync();
+        var periodo = await context.PeriodosAcademicos.FirstAsync(x => x.Activo);
+        var student = new Estudiante { Matricula = "A-1", Nombres = "Ana", Apellidos = "Uno", CarreraId = carrera.CarreraId };
+        context.Estudiantes.Add(student);
+        await context.SaveChangesAsync();
+        var rows = await context.Materias.Where(x => x.CarreraId == carrera.CarreraId)
+            .Select(x => new HistorialMateria { EstudianteId = student.EstudianteId, MateriaId = x.MateriaId, PeriodoAcademicoId = periodo.PeriodoAcademicoId })
+            .ToListAsync();
+        context.HistorialMaterias.AddRange(rows);
+        await context.SaveChangesAsync();
+        var ids = await context.HistorialMaterias.Include(x => x.Materia).Where(x => x.EstudianteId == student.EstudianteId)
+            .ToDictionaryAsync(x => x.Materia!.Codigo, x => x.HistorialMateriaId);
+        return (student, ids);
+    }
+
+    [Fact]
+    public async Task Grades_SaveWithScale_RecalculateIndex_SpecialStates_ListAndSummaryFollow()
+    {
+        using var db = await TestDb.CreateAsync();
+        await using var context = db.NewContext();
+        var (student, ids) = await SeedEnrolledStudentAsync(context);
+        var service = new HistorialAcademicoService(context, SignedIn());
+
+        // ESP-101 has 3 credits: 87 is B+, 3.50 x 3 = 10.50 points.
+        var first = await service.GuardarCalificacionAsync(new CalificacionGuardarDto { HistorialMateriaId = ids["ESP-101"], Calificacion = 87m });
+        Assert.Equal(("Aprobada", "B+", 3.50m, 3), (first.Estado, first.Literal, first.IndiceAcumulado, first.CreditosAprobados));
+        // MAT-101 has 4 credits: 65 is D (1.00) and failed; index (10.50 + 4.00) / 7 = 2.07.
+        var second = await service.GuardarCalificacionAsync(new CalificacionGuardarDto { HistorialMateriaId = ids["MAT-101"], Calificacion = 65m });
+        Assert.Equal(("Reprobada", "D", 2.07m, 3), (second.Estado, second.Literal, second.IndiceAcumulado, second.CreditosAprobados));
+
+        await service.MarcarIncompletaAsync(ids["INF-101"], "Falta el proyecto");
+        Assert.Equal(("Incompleta", "I"), await StateAsync(db, ids["INF-101"]));
+        await service.MarcarRetiradaAsync(ids["INF-101"], "Retiro voluntario");
+        Assert.Equal(("Retirada", "R"), await StateAsync(db, ids["INF-101"]));
+        await service.RestaurarEnCursoAsync(ids["INF-101"], "Retiro revertido");
+        Assert.Equal(("En curso", ""), await StateAsync(db, ids["INF-101"]));
+
+        var detail = await service.ObtenerDetalleEstudianteAsync(student.EstudianteId);
+        Assert.NotNull(detail);
+        Assert.Equal((2.07m, 3, 10, 7), (detail.IndiceAcumulado, detail.CreditosAprobados, detail.TotalCreditosCarrera, detail.CreditosCursados));
+        Assert.Equal(10.50m, detail.Materias.Single(x => x.Codigo == "ESP-101").PuntosCalidad);
+        Assert.Equal(2.07m, Assert.Single(detail.Periodos).IndicePeriodo);
+
+        var listed = Assert.Single(await service.BuscarEstudiantesAsync("A-1"));
+        Assert.Equal((2.07m, 3, 10, 30.00m), (listed.IndiceAcumulado, listed.CreditosAprobados, listed.TotalCreditosCarrera, listed.ProgresoPorcentaje));
+        var summary = await service.ObtenerResumenGeneralAsync();
+        Assert.Equal((1, 1, 1, 1, 2.07m), (summary.EstudiantesConHistorial, summary.CalificacionesPendientes, summary.MateriasAprobadas, summary.MateriasReprobadas, summary.IndicePromedio));
+
+        // A stale stored index is rebuilt from the graded rows.
+        await context.Estudiantes.ExecuteUpdateAsync(x => x.SetProperty(y => y.IndiceAcademico, 0m));
+        await using (var fresh = db.NewContext())
+            await new HistorialAcademicoService(fresh, SignedIn()).RecalcularIndicesAsync();
+        await using var check = db.NewContext();
+        Assert.Equal(2.07m, (await check.Estudiantes.SingleAsync()).IndiceAcademico);
+    }
+
+    [Fact]
+    public async Task Grades_RefuseUnsignedOutOfRangeShortReasonsUncorrectedFinalsAndWithdrawn()
+    {
+        using var db = await TestDb.CreateAsync();
+        await using var context = db.NewContext();
+        var (_, ids) = await SeedEnrolledStudentAsync(context);
+
+        var anonymous = new HistorialAcademicoService(context, new UserSessionContext());
+        await Assert.ThrowsAsync<InvalidOperationException>(() => anonymous.GuardarCalificacionAsync(new CalificacionGuardarDto { HistorialMateriaId = ids["ESP-101"], Calificacion = 80m }));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => anonymous.MarcarRetiradaAsync(ids["ESP-101"], "Motivo válido"));
+
+        var service = new HistorialAcademicoService(context, SignedIn());
+        await Assert.ThrowsAsync<InvalidOperationException>(() => service.GuardarCalificacionAsync(new CalificacionGuardarDto { HistorialMateriaId = ids["ESP-101"], Calificacion = 100.01m }));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => service.MarcarRetiradaAsync(ids["ESP-101"], " abc "));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => service.RestaurarEnCursoAsync(ids["ESP-101"], "abcd"));
+
+        // Correcting a final grade needs a reason of five characters.
+        await service.GuardarCalificacionAsync(new CalificacionGuardarDto { HistorialMateriaId = ids["ESP-101"], Calificacion = 59m });
+        await Assert.ThrowsAsync<InvalidOperationException>(() => service.GuardarCalificacionAsync(new CalificacionGuardarDto { HistorialMateriaId = ids["ESP-101"], Calificacion = 90m, MotivoCorreccion = "typo" }));
+        var corrected = await service.GuardarCalificacionAsync(new CalificacionGuardarDto { HistorialMateriaId = ids["ESP-101"], Calificacion = 90m, MotivoCorreccion = "Error de digitación" });
+        Assert.Equal(("Aprobada", "A"), (corrected.Estado, corrected.Literal));
+
+        // A withdrawn subject takes no grade until it is restored.
+        await service.MarcarRetiradaAsync(ids["MAT-101"], "Retiro voluntario");
+        await Assert.ThrowsAsync<InvalidOperationException>(() => service.GuardarCalificacionAsync(new CalificacionGuardarDto { HistorialMateriaId = ids["MAT-101"], Calificacion = 80m }));
+        Assert.Equal(("Retirada", "R"), await StateAsync(db, ids["MAT-101"]));
+    }
+
+    private static async Task<(string, string)> StateAsync(TestDb db, int historialMateriaId)
+    {
+        await using var context = db.NewContext();
+        var row = await context.HistorialMaterias.SingleAsync(x => x.HistorialMateriaId == historialMateriaId);
+        return (row.Estado, row.CalificacionLiteral);
+    }
+
+    [Fact]
+    public async Task Backup_WritesZipWithManifestAndDatabaseHash_AndStatusShowsIt()
+    {
+        using var db = await TestDb.CreateAsync();
+        await using var context = db.NewContext();
+        var service = new PersonalBackupService(context);
+
+        var result = await service.CreateBackupAsync(Path.Combine(BackupStoragePaths.BackupDirectory, "mio"));
+        Assert.True(result.Success, result.Message);
+        Assert.Equal(Path.Combine(BackupStoragePaths.BackupDirectory, "mio.ucbackup"), result.FilePath);
+
+        using (var zip = ZipFile.OpenRead(result.FilePath))
+        {
+            using var manifest = JsonDocument.Parse(zip.GetEntry("manifest.json")!.Open());
+            Assert.Equal("GARVERIA", manifest.RootElement.GetProperty("Product").GetString());
+            Assert.Equal("SQLite", manifest.RootElement.GetProperty("Provider").GetString());
+            await using var database = zip.GetEntry("database/garveria.db")!.Open();
+            Assert.Equal(Convert.ToHexString(await SHA256.HashDataAsync(database)), manifest.RootElement.GetProperty("DatabaseSha256").GetString());
+            Assert.NotNull(zip.GetEntry("LEEME.txt"));
+        }
+
+        var status = await service.GetStatusAsync();
+        Assert.Equal((1, true, db.DbPath), (status.BackupCount, status.BackupAvailable, status.DatabaseLocation));
+        Assert.Equal(File.GetLastWriteTimeUtc(result.FilePath), status.LastBackupUtc);
+    }
+
+    [Fact]
+    public async Task AutomaticBackup_TakenOncePerIntervalAndPrunedToFive()
+    {
+        using var db = await TestDb.CreateAsync();
+        await using var context = db.NewContext();
+        var service = new PersonalBackupService(context);
+        var folder = BackupStoragePaths.AutomaticBackupDirectory;
+
+        await service.EnsureAutomaticBackupAsync();
+        await service.EnsureAutomaticBackupAsync();
+        var first = Assert.Single(Directory.GetFiles(folder, "*.ucbackup"));
+
+        // Six older packages, the newest 8 days old: the next start takes a new one and keeps five.
+        for (int i = 0; i < 6; i++)
+        {
+            var old = Path.Combine(folder, $"GARVERIA-Automatico-2020010{i + 1}-000000.ucbackup");
+            File.Copy(first, old);
+            File.SetLastWriteTimeUtc(old, DateTime.UtcNow.AddDays(-8 - i));
+        }
+        File.Delete(first);
+        await service.EnsureAutomaticBackupAsync();
+
+        var kept = Directory.GetFiles(folder, "*.ucbackup").Select(Path.GetFileName).Order().ToArray();
+        Assert.Equal(5, kept.Length);
+        Assert.DoesNotContain("GARVERIA-Automatico-20200105-000000.ucbackup", kept);
+        Assert.DoesNotContain("GARVERIA-Automatico-20200106-000000.ucbackup", kept);
+        Assert.Contains(kept, x => !x!.StartsWith("GARVERIA-Automatico-2020"));
+    }
+
+    [Fact]
+    public async Task Restore_RefusesDamagedAndForeign_AndWithoutDpapiEndsInItsMessageLeavingDatabase()
+    {
+        using var db = await TestDb.CreateAsync();
+        await using var context = db.NewContext();
+        var service = new PersonalBackupService(context);
+        var valid = (await service.CreateBackupAsync(Path.Combine(db.Root, "valid.ucbackup"))).FilePath;
+
+        var damaged = Path.Combine(db.Root, "damaged.ucbackup");
+        File.Copy(valid, damaged);
+        using (var zip = ZipFile.Open(damaged, ZipArchiveMode.Update))
+        {
+            var bytes = new MemoryStream();
+            using (var entry = zip.GetEntry("database/garveria.db")!.Open()) entry.CopyTo(bytes);
+            zip.GetEntry("database/garveria.db")!.Delete();
+            var altered = bytes.ToArray();
+            altered[^1] ^= 0xFF;
+            using var write = zip.CreateEntry("database/garveria.db").Open();
+            write.Write(altered);
+        }
+        var foreign = Path.Combine(db.Root, "foreign.ucbackup");
+        File.Copy(valid, foreign);
+        using (var zip = ZipFile.Open(foreign, ZipArchiveMode.Update))
+        {
+            zip.GetEntry("manifest.json")!.Delete();
+            using var write = new StreamWriter(zip.CreateEntry("manifest.json").Open());
+            write.Write("""{"Product":"OTRO","FormatVersion":"1","Provider":"SQLite","DatabaseSha256":"00"}""");
+        }
+        var garbage = Path.Combine(db.Root, "garbage.ucbackup");
+        File.WriteAllText(garbage, "no es un zip");
+
+        var refusals = new[] { damaged, foreign, garbage, Path.Combine(db.Root, "missing.ucbackup") };
+        foreach (var path in refusals)
+        {
+            var refused = await service.ValidateAndStageRestoreAsync(path);
+            Assert.False(refused.Success || refused.RestartRequired, path);
+        }
+        Assert.Contains("integridad", (await service.ValidateAndStageRestoreAsync(damaged)).Message);
+        Assert.Contains("no pertenece a GARVERIA", (await service.ValidateAndStageRestoreAsync(foreign)).Message);
+
+        // Data written after the backup must survive a restore that cannot be staged.
+        var carreraId = await context.Carreras.Select(x => x.CarreraId).FirstAsync();
+        context.Estudiantes.Add(new Estudiante { Matricula = "DESPUES", Nombres = "Ana", Apellidos = "Uno", CarreraId = carreraId });
+        await context.SaveChangesAsync();
+
+        Assert.False(OperatingSystem.IsWindows(), "This test covers the branch without Windows DPAPI.");
+        var staged = await service.ValidateAndStageRestoreAsync(valid);
+        Assert.False(staged.Success || staged.RestartRequired);
+        Assert.Contains("Windows DPAPI", staged.Message);
+        Assert.False(File.Exists(BackupStoragePaths.PendingRestorePath));
+        await using var check = db.NewContext();
+        Assert.True(await check.Estudiantes.AnyAsync(x => x.Matricula == "DESPUES"));
+    }
+
+    [Fact]
+    public void Languages_EnglishTranslatesKeys_UnknownCodeFallsBackToSpanish()
+    {
+        var culture = CultureInfo.CurrentCulture;
+        try
+        {
+            var service = new LocalizationService();
+            var changes = 0;
+            service.LanguageChanged += (_, _) => changes++;
+
+            service.SetLanguage("en-US");
+            Assert.Equal(("en", "Home", "Settings"), (service.CurrentLanguage, service.T("Dashboard"), service.T("Ajustes")));
+            service.SetLanguage("de");
+            Assert.Equal(("es", "Inicio"), (service.CurrentLanguage, service.T("Dashboard")));
+            Assert.Equal(2, changes);
+        }
+        finally
+        {
+            CultureInfo.DefaultThreadCurrentCulture = CultureInfo.DefaultThreadCurrentUICulture = null;
+            CultureInfo.CurrentCulture = CultureInfo.CurrentUICulture = culture;
+        }
+    }
+}
