@@ -141,9 +141,6 @@ namespace GarveRia.Services.Implementations
             entity.CupoMaximo = materia.CupoMaximo;
             entity.ColorHex = colorHex;
             entity.Activa = materia.Activa;
-            // The navigation is cleared so that only the CarreraId foreign key decides the career
-            // on save.
-            entity.Carrera = null!;
 
             await _context.SaveChangesAsync();
             // The recalculation reads saved data, so it must run after SaveChangesAsync. When the

@@ -302,7 +302,7 @@ public partial class AcademicoService : IAcademicoService
         // validated and rehashed.
         if (usuario.UsuarioId == 0)
         {
-            ValidateUserPassword(password, isNew: true);
+            ValidateUserPassword(password, required: true);
             usuario.PasswordHash = BCrypt.Net.BCrypt.HashPassword(password);
             usuario.FechaCreacion = DateTime.Now;
             _context.Usuarios.Add(usuario);
@@ -321,7 +321,7 @@ public partial class AcademicoService : IAcademicoService
 
             if (!string.IsNullOrEmpty(password))
             {
-                ValidateUserPassword(password, isNew: false);
+                ValidateUserPassword(password, required: false);
                 current.PasswordHash = BCrypt.Net.BCrypt.HashPassword(password);
             }
 

@@ -103,7 +103,7 @@ public partial class AcademicoService : IAcademicoService
     {
         var query = _context.PeriodosAcademicos.AsNoTracking();
         if (!string.IsNullOrWhiteSpace(filtro))
-            query = query.Where(x => x.Nombre.Contains(filtro) || x.Estado.Contains(filtro));
+            query = query.Where(x => x.Nombre.Contains(filtro));
 
         var items = await query.OrderByDescending(x => x.FechaInicio).Take(200).ToListAsync();
         var ids = items.Select(x => x.PeriodoAcademicoId).ToList();
@@ -114,6 +114,6 @@ public partial class AcademicoService : IAcademicoService
             .Select(x => new { x.Key, Count = x.Count() })
             .ToDictionaryAsync(x => x.Key, x => x.Count);
 
-        return items.Select(x => new PeriodoListaDto(x.PeriodoAcademicoId, x.Nombre, x.FechaInicio, x.FechaFin, x.Estado, counts.TryGetValue(x.PeriodoAcademicoId, out var n) ? n : 0)).ToList();
+        return items.Select(x => new PeriodoListaDto { PeriodoAcademicoId = x.PeriodoAcademicoId, Nombre = x.Nombre, FechaInicio = x.FechaInicio, FechaFin = x.FechaFin, Activo = x.Activo, Inscripciones = counts.TryGetValue(x.PeriodoAcademicoId, out var n) ? n : 0 }).ToList();
     }
 }

@@ -6,7 +6,6 @@ using UglyToad.PdfPig.Content;
 using GarveRia.Data;
 using GarveRia.Data.Entities;
 using GarveRia.Services.DTOs;
-using GarveRia.Services.Helpers;
 using GarveRia.Services.Interfaces;
 
 namespace GarveRia.Services.Implementations;
@@ -48,7 +47,7 @@ public partial class AcademicoService : IAcademicoService
             FechaInicio = x.FechaInicio,
             FechaFin = x.FechaFin,
             Activo = x.Activo,
-            TotalInscripciones = enrollments.GetValueOrDefault(x.PeriodoAcademicoId)
+            Inscripciones = enrollments.GetValueOrDefault(x.PeriodoAcademicoId)
         }).ToList();
     }
 
@@ -66,5 +65,10 @@ public partial class AcademicoService : IAcademicoService
         while (await _context.Estudiantes.AsNoTracking().AnyAsync(x => x.Matricula == candidate))
             candidate = $"{prefix}{++sequence:00000}";
         return candidate;
+    }
+
+    public async Task<PeriodoAcademico?> ObtenerPeriodoPorIdAsync(int periodoId)
+    {
+        return await _context.PeriodosAcademicos.FindAsync(periodoId);
     }
 }

@@ -2,7 +2,6 @@ using System.Linq;
 using Microsoft.EntityFrameworkCore;
 using GarveRia.Data;
 using GarveRia.Data.Entities;
-using GarveRia.Data.Enums;
 using GarveRia.Services.DTOs;
 using GarveRia.Services.Interfaces;
 

@@ -1,7 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using GarveRia.Data;
 using GarveRia.Data.Entities;
-using GarveRia.Services.Common;
 using GarveRia.Services.DTOs;
 using GarveRia.Services.Interfaces;
 
@@ -78,6 +77,36 @@ public partial class AcademicoService : IAcademicoService
             TotalFacturas = facturas.Count,
             TotalFacturado = facturas.Sum(x => x.Total),
             BalancePendiente = facturas.Sum(x => x.BalancePendiente)
+        };
+    }
+
+    // ========== ESTUDIANTES ==========
+    public async Task<EstudianteResumenDto> ObtenerResumenEstudiantesAsync()
+    {
+        // The month start is taken from local server time. Students created at or after midnight
+        // on the 1st count as new.
+        var inicioMes = new DateTime(DateTime.Today.Year, DateTime.Today.Month, 1);
+
+        // Only open balances are summed: voided invoices and balances of zero or less are left
+        // out. The sum runs in memory, and an empty list yields 0.
+        var balance = await _context.Facturas
+            .AsNoTracking()
+            .Where(x => x.Estado != "Anulada" && x.BalancePendiente > 0)
+            .Select(x => x.BalancePendiente)
+            .ToListAsync();
+
+        // The counts are awaited one after another because a single DbContext does not allow
+        // concurrent operations. Students whose status is neither "Activo" nor "Inactivo" count
+        // toward Total only.
+        return new EstudianteResumenDto
+        {
+            Total = await _context.Estudiantes.AsNoTracking().CountAsync(),
+            Activos = await _context.Estudiantes.AsNoTracking().CountAsync(x => x.EstadoAcademico == "Activo"),
+            Inactivos = await _context.Estudiantes.AsNoTracking().CountAsync(x => x.EstadoAcademico == "Inactivo"),
+            NuevosEsteMes = await _context.Estudiantes
+                .AsNoTracking()
+                .CountAsync(x => x.FechaCreacion >= inicioMes),
+            BalancePendiente = balance.Sum()
         };
     }
 }

@@ -11,94 +11,13 @@ public partial class AcademicoService : IAcademicoService
     private readonly AppDbContext _context;
     public AcademicoService(AppDbContext context) { _context = context; }
 
-    public async Task<DashboardResumenDto> ObtenerDashboardAsync()
-    {
-        var totalEstudiantes = await _context.Estudiantes.AsNoTracking().CountAsync();
-        var estudiantesActivos = await _context.Estudiantes.AsNoTracking().CountAsync(x => x.EstadoAcademico == "Activo");
-        var morosos = await _context.Estudiantes.AsNoTracking().CountAsync(x => x.SaldoPendiente > 0);
-        // Only active invoices with a balance above zero are loaded. Both CarteraPendiente and
-        // TotalFacturado are summed in memory over this same set.
-        var facturasPendientes = await _context.Facturas.AsNoTracking().Where(x => x.Estado == "Activa" && x.Saldo > 0).ToListAsync();
-        // Only the ten most recent payments are loaded, so TotalPagado is the sum over those ten
-        // rows.
-        var pagos = await _context.Pagos.AsNoTracking().Include(x => x.Factura).ThenInclude(x => x!.Estudiante).OrderByDescending(x => x.Fecha).Take(10).ToListAsync();
-        return new DashboardResumenDto
-        {
-            TotalEstudiantes = totalEstudiantes,
-            EstudiantesActivos = estudiantesActivos,
-            EstudiantesMorosos = morosos,
-            CarteraPendiente = facturasPendientes.Sum(x => x.Saldo),
-            TotalFacturado = facturasPendientes.Sum(x => x.Total),
-            TotalPagado = pagos.Sum(x => x.Monto),
-            Pagos = pagos
-        };
-    }
-
     public Task<List<Estudiante>> ObtenerEstudiantesAsync() => _context.Estudiantes.AsNoTracking().Include(x => x.Carrera).OrderBy(x => x.Apellidos).ThenBy(x => x.Nombres).ToListAsync();
 
-    public async Task<List<EstudianteListaDto>> BuscarEstudiantesAsync(string? filtro = null, string? estado = null, int? carreraId = null)
-    {
-        var query = _context.Estudiantes.AsNoTracking().AsQueryable();
-        if (!string.IsNullOrWhiteSpace(filtro))
-        {
-            // The filter is trimmed and upper-cased once. Columns are upper-cased in the query, so
-            // the match ignores case.
-            var search = filtro.Trim().ToUpperInvariant();
-            // The concatenated "Apellidos Nombres Cedula" string lets a search such as "PEREZ
-            // JUAN" match across the surname and given-name columns.
-            query = query.Where(x => x.Cedula.ToUpper().Contains(search) || (x.Apellidos + " " + x.Nombres + " " + x.Cedula).ToUpper().Contains(search) || (x.Matricula != null && x.Matricula.Contains(search)) || x.Email.ToUpper().Contains(search));
-        }
-        if (!string.IsNullOrWhiteSpace(estado)) query = query.Where(x => x.EstadoAcademico == estado.Trim());
-        // A null, zero or negative carreraId means no programme filter.
-        if (carreraId.HasValue && carreraId.Value > 0) query = query.Where(x => x.CarreraId == carreraId.Value);
-        // Students with the largest pending balance come first, and at most 500 rows are returned.
-        return await query.OrderByDescending(x => x.SaldoPendiente).ThenBy(x => x.Apellidos).Take(500).Select(x => new EstudianteListaDto
-        {
-            EstudianteId = x.EstudianteId, Cedula = x.Cedula, NombreCompleto = x.Apellidos + " " + x.Nombres, Matricula = x.Matricula,
-            Carrera = x.Carrera != null ? x.Carrera.Nombre : "Sin carrera", Telefono = x.Telefono, Email = x.Email, EstadoAcademico = x.EstadoAcademico,
-            Credito = x.Credito, SaldoPendiente = x.SaldoPendiente,
-            Facturas = x.Facturas.Count(f => f.Estado == "Activa")
-        }).ToListAsync();
-    }
-
-    public async Task<EstudianteResumenDto> ObtenerResumenEstudiantesAsync()
-    {
-        var total = await _context.Estudiantes.AsNoTracking().CountAsync();
-        // Only the exact state "Activo" counts as active. Inactivos is derived as total minus this
-        // count, so any other state counts as inactive.
-        var activos = await _context.Estudiantes.AsNoTracking().CountAsync(x => x.EstadoAcademico == "Activo");
-        var conCredito = await _context.Estudiantes.AsNoTracking().CountAsync(x => x.Credito > 0);
-        var morosos = await _context.Estudiantes.AsNoTracking().CountAsync(x => x.SaldoPendiente > 0);
-        // The nullable cast makes a sum over no rows return null, which becomes 0m.
-        var carteraPendiente = await _context.Estudiantes.AsNoTracking().SumAsync(x => (decimal?)x.SaldoPendiente) ?? 0m;
-        var creditoDisponible = await _context.Estudiantes.AsNoTracking().SumAsync(x => (decimal?)x.Credito) ?? 0m;
-        return new EstudianteResumenDto
-        {
-            Total = total,
-            Activos = activos,
-            Inactivos = total - activos,
-            ConCredito = conCredito,
-            Morosos = morosos,
-            CarteraPendiente = carteraPendiente,
-            CreditoDisponible = creditoDisponible
-        };
-    }
-
-    public async Task<EstudianteDetalleDto?> ObtenerEstudianteDetalleAsync(int estudianteId)
-    {
-        var estudiante = await _context.Estudiantes.AsNoTracking().Include(x => x.Carrera).FirstOrDefaultAsync(x => x.EstudianteId == estudianteId);
-        if (estudiante == null) return null;
-        // Keeps the 30 rows with the highest PeriodoAcademicoId. Ordering is by id, not by period
-        // dates.
-        var historial = await _context.HistorialMaterias.AsNoTracking().Where(x => x.EstudianteId == estudianteId).OrderByDescending(x => x.PeriodoAcademicoId).Take(30).Select(x => new EstudianteHistorialDto { Periodo = x.PeriodoAcademico != null ? x.PeriodoAcademico.Codigo : "Sin período", Materia = x.Materia != null ? x.Materia.Nombre : "Materia", Nota1 = x.Nota1, Nota2 = x.Nota2, Supletorio = x.Supletorio, Final = x.Final, Estado = x.Estado }).ToListAsync();
-        return new EstudianteDetalleDto
-        {
-            EstudianteId = estudiante.EstudianteId,
-            Datos = estudiante,
-            Historial = historial,
-            Resumen = new EstudianteResumenDto { Total = 1, Activos = estudiante.EstadoAcademico == "Activo" ? 1 : 0, Inactivos = estudiante.EstadoAcademico == "Activo" ? 0 : 1, ConCredito = estudiante.Credito > 0 ? 1 : 0, Morosos = estudiante.SaldoPendiente > 0 ? 1 : 0, CarteraPendiente = estudiante.SaldoPendiente, CreditoDisponible = estudiante.Credito }
-        };
-    }
+    // These jobs are done by the pieces under other names: .5 (students), .9 (detail), .6 (periods), .7 (pensum import).
+    public Task<List<EstudianteListaDto>> BuscarEstudiantesAsync(string? filtro = null, string? estado = null, int? carreraId = null) => GetEstudiantesAsync(filtro, estado, carreraId);
+    public Task<EstudianteDetalleDto?> ObtenerEstudianteDetalleAsync(int estudianteId) => ObtenerEstudiantePorIdAsync(estudianteId);
+    public Task<List<PeriodoListaDto>> BuscarPeriodosAsync(string? filtro = null) => ObtenerPeriodosAsync(filtro);
+    public Task<int> ImportarPensumAsync(IReadOnlyList<PensumImportItemDto> materias, int? carreraId = null) => GuardarPensumImportadoAsync(materias, carreraId);
 
     public Task<List<Carrera>> ObtenerCarrerasAsync() => _context.Carreras.AsNoTracking().OrderBy(x => x.Nombre).ToListAsync();
     public Task<List<Materia>> ObtenerMateriasAsync() => _context.Materias.AsNoTracking().Include(x => x.Carrera).OrderBy(x => x.Nombre).ToListAsync();
@@ -133,7 +52,7 @@ public partial class AcademicoService : IAcademicoService
                 CarreraId = x.CarreraId,
                 Codigo = x.Codigo,
                 Nombre = x.Nombre,
-                TotalCreditos = x.Materias.Where(m => m.Activa).Sum(m => m.Creditos) ?? 0,
+                TotalCreditos = x.Materias.Where(m => m.Activa).Sum(m => (int?)m.Creditos) ?? 0,
                 MateriasActivas = x.Materias.Count(m => m.Activa),
                 Estudiantes = x.Estudiantes.Count(),
                 Activa = x.Activa

@@ -4,6 +4,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using UglyToad.PdfPig;
 using UglyToad.PdfPig.Content;
+using UglyToad.PdfPig.DocumentLayoutAnalysis.TextExtractor;
 using GarveRia.Services.DTOs;
 using GarveRia.Services.Interfaces;
 
@@ -55,7 +56,8 @@ public sealed class PensumPdfImportService : IPensumPdfImportService
         using var document = PdfDocument.Open(pdfPath);
         foreach (var page in document.GetPages())
         {
-            foreach (var raw in page.Text
+            // Page.Text has no line breaks; the content-order extractor puts one between lines.
+            foreach (var raw in ContentOrderTextExtractor.GetText(page)
                 .Split('\n', StringSplitOptions.RemoveEmptyEntries)
                 .Select(NormalizeLine)
                 .Where(x => !string.IsNullOrWhiteSpace(x)))
@@ -210,7 +212,7 @@ public sealed class PensumPdfImportService : IPensumPdfImportService
 
     private static string NormalizeLine(string? value) => Regex.Replace(value ?? string.Empty, @"\s+", " ").Trim();
 
-    private static string NormalizeText(string? value)
+    internal static string NormalizeText(string? value)
     {
         // Decomposing to FormD and dropping non-spacing marks strips accents, so "SÉPTIMO"
         // compares equal to "SEPTIMO".
@@ -226,7 +228,7 @@ public sealed class PensumPdfImportService : IPensumPdfImportService
     /// Normalises the row in place and records every failed range check. A row with errors is still
     /// returned, marked not valid.
     /// </summary>
-    private static void Validate(PensumImportItemDto item)
+    internal static void Validate(PensumImportItemDto item)
     {
         item.Codigo = item.Codigo.Trim().ToUpperInvariant();
         item.Materia = item.Materia.Trim();

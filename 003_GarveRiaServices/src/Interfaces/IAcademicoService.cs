@@ -23,7 +23,7 @@ public interface IAcademicoService
 
     Task<EstudianteResumenDto> ObtenerResumenEstudiantesAsync();
 
-    Task<EstudianteDetalleDto> ObtenerEstudianteDetalleAsync(int estudianteId);
+    Task<EstudianteDetalleDto?> ObtenerEstudianteDetalleAsync(int estudianteId);
 
     Task<Estudiante> GuardarEstudiante360Async(EstudianteGuardarDto estudiante);
 
