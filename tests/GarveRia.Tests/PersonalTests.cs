@@ -40,6 +40,110 @@ public class PersonalTests
     }
 
     [Fact]
+    public async Task Workspace_EmptyProfileThenSavedStudentFeedsDashboardCareerSemestersAndFinances()
+    {
+        using var db = await TestDb.CreateAsync();
+        await using var context = db.NewContext();
+        var service = new PersonalWorkspaceService(context, new RutaAcademicaService(context));
+
+        Assert.False((await service.ObtenerPerfilAsync()).Existe);
+        Assert.Null(await service.ObtenerEstudiantePersonalIdAsync());
+        Assert.False((await service.ObtenerDashboardAsync()).TienePerfil);
+
+        var career = Assert.Single(await service.ObtenerCarrerasAsync());
+        var profile = new PersonalProfileSaveDto { Matricula = " a-1 ", Nombres = "Ana", Apellidos = "Uno", CarreraId = career.Id, FechaIngreso = DateTime.Today };
+        var saved = await service.GuardarPerfilAsync(profile);
+        Assert.True(saved.Existe);
+        Assert.Equal(("A-1", "Carrera general"), (saved.Matricula, saved.Carrera));
+        Assert.Equal(saved.EstudianteId, (await context.ConfiguracionesSistema.AsNoTracking().SingleAsync()).PerfilPersonalEstudianteId);
+        Assert.Equal(saved.EstudianteId, await service.ObtenerEstudiantePersonalIdAsync());
+
+        // ESP-101 (3 cr) passed with 12 quality points, MAT-101 (4 cr) in course this period,
+        // one invoice of 10,000 due in 10 days with 4,000 paid.
+        var periodo = await context.PeriodosAcademicos.FirstAsync(x => x.Activo);
+        var materias = await context.Materias.ToDictionaryAsync(x => x.Codigo, x => x.MateriaId);
+        context.HistorialMaterias.AddRange(
+            new HistorialMateria { EstudianteId = saved.EstudianteId, MateriaId = materias["ESP-101"], PeriodoAcademicoId = periodo.PeriodoAcademicoId, Estado = "Aprobada", Creditos = 3, PuntosCalidad = 12m, Calificacion = 95m },
+            new HistorialMateria { EstudianteId = saved.EstudianteId, MateriaId = materias["MAT-101"], PeriodoAcademicoId = periodo.PeriodoAcademicoId, Estado = "Inscrita", Creditos = 4 });
+        var factura = new Factura { NumeroFactura = "F-1", EstudianteId = saved.EstudianteId, FechaVencimiento = DateTime.Today.AddDays(10), Subtotal = 10000m, Total = 10000m, BalancePendiente = 6000m };
+        context.Facturas.Add(factura);
+        await context.SaveChangesAsync();
+        context.Pagos.Add(new Pago { FacturaId = factura.FacturaId, NumeroRecibo = "R-1", Monto = 4000m });
+        await context.SaveChangesAsync();
+
+        var dashboard = await service.ObtenerDashboardAsync();
+        Assert.Equal((true, "Ana", 1, 4, 3, 10, 30.0m), (dashboard.TienePerfil, dashboard.Nombre, dashboard.MateriasActuales, dashboard.CreditosActuales, dashboard.CreditosAprobados, dashboard.CreditosTotales, dashboard.ProgresoPorcentaje));
+        Assert.Equal((6000m, DateTime.Today.AddDays(10), 6000m, "Factura F-1"), (dashboard.BalancePendiente, dashboard.ProximoVencimiento, dashboard.ProximoMonto, dashboard.ProximoConcepto));
+        Assert.Equal("MAT-101", Assert.Single(dashboard.Materias).Codigo);
+        Assert.Equal("INF-101", dashboard.ProximaMateriaCodigo);
+
+        var carrera = await service.ObtenerCarreraAsync();
+        Assert.Equal((3, 1, 3, 10), (carrera.MateriasTotales, carrera.MateriasAprobadas, carrera.CreditosAprobados, carrera.CreditosTotales));
+        Assert.Equal(["Aprobada", "Pendiente", "En curso"], carrera.Materias.OrderBy(x => x.Codigo).Select(x => x.Estado).ToArray());
+
+        var semestres = await service.ObtenerSemestresAsync();
+        var semestre = Assert.Single(semestres.Semestres);
+        Assert.Equal(("Actual", 2, 7, 4.00m), (semestre.Estado, semestre.Materias, semestre.Creditos, semestre.Indice));
+        Assert.Equal("MAT-101", Assert.Single(semestres.MateriasActualesDetalle).Codigo);
+
+        var finanzas = await service.ObtenerFinanzasAsync();
+        Assert.Equal((10000m, 4000m, 6000m, 1, "Factura F-1"), (finanzas.TotalFacturado, finanzas.TotalPagado, finanzas.BalancePendiente, finanzas.FacturasPendientes, finanzas.ProximoConcepto));
+        Assert.Equal(["Cargo", "Pago"], finanzas.MovimientosRecientes.Select(x => x.Tipo).Order().ToArray());
+    }
+
+    [Fact]
+    public async Task Workspace_ProfileRefusesEmptyNameInactiveCareerAndTakenMatricula()
+    {
+        using var db = await TestDb.CreateAsync();
+        await using var context = db.NewContext();
+        var service = new PersonalWorkspaceService(context, new RutaAcademicaService(context));
+        var carreraId = (await service.ObtenerCarrerasAsync())[0].Id;
+        PersonalProfileSaveDto Profile(string matricula, string nombres, int career) =>
+            new() { Matricula = matricula, Nombres = nombres, Apellidos = "Uno", CarreraId = career, FechaIngreso = DateTime.Today };
+
+        var empty = await Assert.ThrowsAsync<InvalidOperationException>(() => service.GuardarPerfilAsync(Profile("A-1", "  ", carreraId)));
+        Assert.Equal("Indica tu nombre.", empty.Message);
+        await Assert.ThrowsAsync<InvalidOperationException>(() => service.GuardarPerfilAsync(Profile("A-1", "Ana", carreraId + 99)));
+        Assert.False(await context.Estudiantes.AnyAsync());
+
+        context.Estudiantes.Add(new Estudiante { Matricula = "B-2", Nombres = "Beto", Apellidos = "Dos", CarreraId = carreraId });
+        await context.SaveChangesAsync();
+        // The existing student becomes the personal profile, so a new matrícula held by nobody
+        // else updates it, while one taken by another student is refused.
+        var updated = await service.GuardarPerfilAsync(Profile("C-3", "Beto", carreraId));
+        Assert.Equal(("C-3", 1), (updated.Matricula, await context.Estudiantes.CountAsync()));
+        context.Estudiantes.Add(new Estudiante { Matricula = "D-4", Nombres = "Dora", Apellidos = "Cuatro", CarreraId = carreraId });
+        await context.SaveChangesAsync();
+        await Assert.ThrowsAsync<InvalidOperationException>(() => service.GuardarPerfilAsync(Profile("D-4", "Beto", carreraId)));
+    }
+
+    [Fact]
+    public async Task Diagnostics_FreshDatabasePassesEveryCheck_PrerequisiteCycleIsAnError()
+    {
+        using var db = await TestDb.CreateAsync();
+        await using var context = db.NewContext();
+        var service = new ProductionDiagnosticsService(context, new PersonalBackupService(context), new RutaAcademicaService(context));
+
+        var report = await service.RunAsync();
+        Assert.True(report.IsProductionReady, string.Join("; ", report.Items.Select(x => $"{x.Area}: {x.Status} {x.Detail}")));
+        Assert.Equal(0, report.ErrorCount);
+        Assert.Equal(["Almacenamiento local", "Base de datos", "Integridad SQLite", "Migraciones"],
+            report.Items.Where(x => x.Status == "Correcto").Select(x => x.Area).Order().ToArray());
+
+        var carreraId = await context.Carreras.Select(x => x.CarreraId).FirstAsync();
+        context.Estudiantes.Add(new Estudiante { Matricula = "A-1", Nombres = "Ana", Apellidos = "Uno", CarreraId = carreraId });
+        var ids = await context.Materias.OrderBy(x => x.Codigo).Select(x => x.MateriaId).ToListAsync();
+        context.MateriaPrerrequisitos.AddRange(
+            new MateriaPrerrequisito { MateriaId = ids[0], PrerrequisitoMateriaId = ids[1] },
+            new MateriaPrerrequisito { MateriaId = ids[1], PrerrequisitoMateriaId = ids[0] });
+        await context.SaveChangesAsync();
+
+        var cyclic = await service.RunAsync();
+        Assert.False(cyclic.IsProductionReady);
+        Assert.Contains(cyclic.Items, x => x is { Area: "Prerrequisitos", Status: "Error" } && x.Detail.Contains("ciclo"));
+    }
+
+    [Fact]
     public async Task Grades_SaveWithScale_RecalculateIndex_SpecialStates_ListAndSummaryFollow()
     {
         using var db = await TestDb.CreateAsync();
