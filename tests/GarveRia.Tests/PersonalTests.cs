@@ -212,6 +212,43 @@ public class PersonalTests
         Assert.Equal(("Retirada", "R"), await StateAsync(db, ids["MAT-101"]));
     }
 
+    [Fact]
+    public async Task Documents_AcademicRecordAndPeriodReportPdfsAreWrittenAndReadBack()
+    {
+        using var db = await TestDb.CreateAsync();
+        await using var context = db.NewContext();
+        var (student, ids) = await SeedEnrolledStudentAsync(context);
+        var history = new HistorialAcademicoService(context, SignedIn());
+        await history.GuardarCalificacionAsync(new CalificacionGuardarDto { HistorialMateriaId = ids["ESP-101"], Calificacion = 87m });
+        await history.MarcarRetiradaAsync(ids["MAT-101"], "Retiro voluntario");
+        var detail = (await history.ObtenerDetalleEstudianteAsync(student.EstudianteId))!;
+        var documents = new HistorialDocumentoService();
+
+        var record = Path.Combine(db.Root, "docs", "record.pdf");
+        documents.GenerarRecordAcademicoPdf(detail, record);
+        var text = PdfText(record);
+        foreach (var expected in new[] { "Récord académico", "Ana Uno", "ESP-101", "B+", 87m.ToString("N2"), "Retirada", "Periodo Actual", "Resumen por período", "Página 1 de 1" })
+            Assert.Contains(expected, text);
+
+        var report = Path.Combine(db.Root, "docs", "periodo.pdf");
+        var periodoId = detail.Materias[0].PeriodoAcademicoId;
+        documents.GenerarReportePeriodoPdf(detail, periodoId, report);
+        text = PdfText(report);
+        foreach (var expected in new[] { "Reporte de calificaciones", "Período: Periodo Actual", "INF-101", "Índice del período", 3.5m.ToString("N2") })
+            Assert.Contains(expected, text);
+
+        // A period the student never took writes nothing.
+        var none = Path.Combine(db.Root, "none", "x.pdf");
+        Assert.Throws<InvalidOperationException>(() => documents.GenerarReportePeriodoPdf(detail, periodoId + 99, none));
+        Assert.False(Directory.Exists(Path.GetDirectoryName(none)));
+    }
+
+    private static string PdfText(string path)
+    {
+        using var pdf = UglyToad.PdfPig.PdfDocument.Open(path);
+        return string.Join("\n", pdf.GetPages().Select(page => UglyToad.PdfPig.DocumentLayoutAnalysis.TextExtractor.ContentOrderTextExtractor.GetText(page)));
+    }
+
     private static async Task<(string, string)> StateAsync(TestDb db, int historialMateriaId)
     {
         await using var context = db.NewContext();
