@@ -109,6 +109,7 @@ public sealed class InscripcionListaDto
     public decimal BalancePendiente { get; init; }
     public string Estado { get; init; } = string.Empty;
     public string NumeroFactura { get; init; } = string.Empty;
+    public bool PoseeDocumento { get; init; }
 }
 
 public sealed class InscripcionResumenProfesionalDto
@@ -119,6 +120,11 @@ public sealed class InscripcionResumenProfesionalDto
     public decimal TotalFacturado { get; init; }
     public string PeriodoActivo { get; init; } = "Sin período activo";
     public DateTime? FechaFinPeriodo { get; init; }
+    public int TotalesInscripciones { get; init; }
+    public int Anuladas { get; init; }
+    public int Procesadas { get; init; }
+    public int Pendientes { get; init; }
+    public decimal TotalPagadoAplicado { get; init; }
 }
 
 public sealed class InscripcionDetalleProfesionalDto
@@ -133,6 +139,7 @@ public sealed class InscripcionDetalleProfesionalDto
     public DateTime PeriodoInicio { get; init; }
     public DateTime PeriodoFin { get; init; }
     public string Estado { get; init; } = string.Empty;
+    public int TotalMaterias { get; init; }
     public int TotalCreditos { get; init; }
     public int FacturaId { get; init; }
     public string NumeroFactura { get; init; } = string.Empty;
@@ -147,4 +154,5 @@ public sealed class InscripcionDetalleProfesionalDto
     /// </summary>
     public bool PuedeAnular => !Estado.Equals("Anulada", StringComparison.OrdinalIgnoreCase) && !TienePagos;
     public IReadOnlyList<InscripcionMateriaComprobanteDto> Materias { get; init; } = Array.Empty<InscripcionMateriaComprobanteDto>();
+    public IReadOnlyList<InscripcionComprobanteFacturaDto> Facturas { get; init; } = Array.Empty<InscripcionComprobanteFacturaDto>();
 }

@@ -5,10 +5,8 @@ using GarveRia.Services.Interfaces;
 
 namespace GarveRia.Services.Implementations;
 
-public sealed partial class InscripcionService(GarveRiaDbContext context) : IInscripcionService
+public sealed partial class InscripcionService : IInscripcionService
 {
-    private readonly GarveRiaDbContext _context = context;
-
     public async Task<List<InscripcionEstudianteDto>> BuscarEstudiantesAsync(string? filtro)
     {
         // If several periods are active, the one with the latest start date wins. If none is
@@ -75,7 +73,8 @@ public sealed partial class InscripcionService(GarveRiaDbContext context) : IIns
             CarreraId = x.CarreraId,
             Carrera = x.Carrera,
             EstadoAcademico = x.EstadoAcademico,
-            IndiceAcademico = x.IndiceAcademico
+            IndiceAcademico = x.IndiceAcademico,
+            TieneInscripcionPeriodoActivo = enrolledStudentIds.Contains(x.EstudianteId)
         }).ToList();
     }
 }

@@ -122,7 +122,7 @@ public sealed partial class InscripcionService : IInscripcionService
                     Estado = x.Estado,
                     PoseeDocumento = invoice is not null,
                     NumeroFactura = invoice?.NumeroFactura,
-                    TotalDocumento = invoice?.Total ?? 0,
+                    TotalFacturado = invoice?.Total ?? 0,
                     BalancePendiente = invoice?.Balance ?? 0
                 };
             })

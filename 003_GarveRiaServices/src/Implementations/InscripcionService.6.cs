@@ -8,52 +8,6 @@ using GarveRia.Services.Interfaces;
 namespace GarveRia.Services.Implementations;
 
 public sealed partial class InscripcionService : IInscripcionService {
-    public async Task<InscripcionResumenProfesionalDto> ObtenerResumenProfesionalAsync() {
-        // The active period is the active row with the latest FechaInicio, in case several are
-        // flagged active.
-        var period = await _context.PeriodosAcademicos
-            .AsNoTracking()
-            .Where(x => x.Activo)
-            .OrderByDescending(x => x.FechaInicio)
-            .FirstOrDefaultAsync();
-
-        // With no active period, the summary is a default DTO rather than an error.
-        if (period is null)
-            return new InscripcionResumenProfesionalDto();
-
-        var inscripciones = await _context.Inscripciones
-            .AsNoTracking()
-            .Where(x => x.PeriodoAcademicoId == period.PeriodoAcademicoId && x.Estado != "Anulada")
-            .Select(x => new {
-                x.InscripcionId,
-                x.EstudianteId,
-                x.TotalCreditos
-            })
-            .ToListAsync();
-
-        var enrollmentIds = inscripciones.Select(x => x.InscripcionId).ToList();
-
-        // The invoice query is skipped when there are no enrollments, and the billed total then
-        // sums to 0.
-        var acreditaciones = enrollmentIds.Count == 0
-            ? new List<decimal>()
-            : await _context.Facturas
-                .AsNoTracking()
-                .Where(x => x.InscripcionId.HasValue
-                         && enrollmentIds.Contains(x.InscripcionId.Value)
-                         && x.Estado != "Anulada")
-                .Select(x => x.Total)
-                .ToListAsync();
-
-        return new InscripcionResumenProfesionalDto {
-            PeriodoActivo = period.Nombre,
-            FechaFinPeriodo = period.FechaFin,
-            InscripcionesActivas = inscripciones.Count,
-            EstudiantesInscritos = inscripciones.Select(x => x.EstudianteId).Distinct().Count(),
-            CreditosInscritos = inscripciones.Sum(x => x.TotalCreditos),
-            TotalFacturado = acreditaciones.Sum()
-        };
-    }
         /// <summary>
         /// Throws when the student does not exist or is not in academic state "Activo", and also
         /// when no period is active.

@@ -6,7 +6,7 @@ using GarveRia.Services.Interfaces;
 
 namespace GarveRia.Services.Implementations;
 
-public sealed class InscripcionService : IInscripcionService
+public sealed partial class InscripcionService : IInscripcionService
 {
     private readonly AppDbContext _context;
 
@@ -26,11 +26,11 @@ public sealed class InscripcionService : IInscripcionService
 
         if (normalizedFilter != null)
         {
-            // The filter is checked against matrícula, cédula, first names and last names; whether
+            // The filter is checked against matrícula, documento, first names and last names; whether
             // the match ignores letter case depends on the database collation.
             query = query.Where(x =>
                 x.Matricula.Contains(normalizedFilter) ||
-                x.Cedula.Contains(normalizedFilter) ||
+                x.Documento.Contains(normalizedFilter) ||
                 x.Nombres.Contains(normalizedFilter) ||
                 x.Apellidos.Contains(normalizedFilter));
         }
@@ -204,11 +204,13 @@ WHERE p.activo = 1
                 Nombre = subject.Nombre,
                 Creditos = subject.Creditos,
                 Semestre = subject.SemestreRecomendado,
-                CupoDisponible = availableQuota,
+                CupoMaximo = subject.CupoMaximo,
+                Ocupados = occupied,
                 PuedeInscribir = reasons.Count == 0,
-                PrerequisitosPendientes = missingPrerequisites,
-                PrerequisitosAprobados = passedPrerequisites,
-                Motivo = reasons.Count == 0 ? "Habilitada" : string.Join(" ", reasons)
+                PrerrequisitosCumplidos = missingPrerequisites.Count == 0,
+                Prerrequisitos = passedPrerequisites.Count + missingPrerequisites.Count == 0 ? "Sin prerrequisitos" : string.Join(", ", passedPrerequisites.Concat(missingPrerequisites)),
+                YaAprobada = passedSubjects.Contains(subject.MateriaId),
+                EstadoDisponibilidad = reasons.Count == 0 ? "Habilitada" : string.Join(" ", reasons)
             };
         }).ToList();
 
@@ -228,14 +230,14 @@ WHERE p.activo = 1
         {
             EstudianteId = student.EstudianteId,
             Matricula = student.Matricula,
-            NombreEstudiante = student.NombreCompleto,
+            Estudiante = student.Nombres + " " + student.Apellidos,
+            CarreraId = student.CarreraId,
             Carrera = student.Carrera?.Nombre ?? "Sin carrera",
             PeriodoAcademicoId = period.PeriodoAcademicoId,
             Periodo = period.Nombre,
             Materias = availableSubjects,
-            Advertencias = warnings,
-            CreditosMinimos = configuration.CreditosMinimosMatricula,
-            CreditosMaximos = configuration.CreditosMaximosMatricula
+            MensajeBloqueo = string.Join(" ", warnings),
+            CreditosMaximos = configuration.CreditosMaximosPorSemestre
         };
     }
 
@@ -284,7 +286,7 @@ WHERE p.activo = 1
             .ToListAsync();
 
         // This loads every history row of the student for the requested subjects across all
-        // periods, so the row count per subject gives the attempt number used for Oportunidad.
+        // periods, so the row count per subject gives the attempt number used for Intento.
         var currentHistory = await _context.HistorialMaterias
             .Where(x => x.EstudianteId == solicitud.EstudianteId && requestedSubjectIds.Contains(x.MateriaId))
             .ToListAsync();
@@ -301,7 +303,7 @@ WHERE p.activo = 1
             .ToHashSet();
 
         // Each earlier history row is one attempt; a subject with two earlier rows gets
-        // Oportunidad "3" below.
+        // Intento 3 below.
         var attemptsBySubject = currentHistory
             .GroupBy(x => x.MateriaId)
             .ToDictionary(x => x.Key, x => x.Count());
@@ -352,15 +354,10 @@ WHERE p.activo = 1
 
         // Load institutional credit limits
         var creditConfiguration = await GetConfigurationAsync();
-        // The minimum and maximum are checked as an either/or pair; a value equal to either limit
-        // passes.
-        if (totalCreditos < creditConfiguration.CreditosMinimosMatricula)
+        // Only a maximum is configured; a value equal to the limit passes.
+        if (totalCreditos > creditConfiguration.CreditosMaximosPorSemestre)
         {
-            detailErrors.Add($"El total de créditos de la inscripción ({totalCreditos}) está por debajo del mínimo institucional permitido ({creditConfiguration.CreditosMinimosMatricula}). Revise las materias seleccionadas.");
-        }
-        else if (totalCreditos > creditConfiguration.CreditosMaximosMatricula)
-        {
-            detailErrors.Add($"El total de créditos de la inscripción ({totalCreditos}) excede el límite máximo institucional permitido ({creditConfiguration.CreditosMaximosMatricula}). Reduzca las materias seleccionadas.");
+            detailErrors.Add($"El total de créditos de la inscripción ({totalCreditos}) excede el límite máximo institucional permitido ({creditConfiguration.CreditosMaximosPorSemestre}). Reduzca las materias seleccionadas.");
         }
         if (detailErrors.Count > 0)
         {
@@ -373,9 +370,7 @@ WHERE p.activo = 1
             PeriodoAcademicoId = period.PeriodoAcademicoId,
             Fecha = DateTime.UtcNow,
             Estado = "Procesada",
-            TotalMaterias = totalMateriasNuevas,
             TotalCreditos = totalCreditos,
-            Observaciones = solicitud.Observaciones,
             Detalles = subjects.Select(subject => new InscripcionDetalle
             {
                 MateriaId = subject.MateriaId,
@@ -394,9 +389,9 @@ WHERE p.activo = 1
                 EstudianteId = student.EstudianteId,
                 MateriaId = subject.MateriaId,
                 PeriodoAcademicoId = period.PeriodoAcademicoId,
-                Oportunidad = (attemptsBySubject.GetValueOrDefault(subject.MateriaId) + 1).ToString(),
+                Intento = attemptsBySubject.GetValueOrDefault(subject.MateriaId) + 1,
                 Estado = "Cursando",
-                FechaRegistro = DateTime.UtcNow
+                FechaCreacion = DateTime.UtcNow
             });
         }
 
@@ -405,15 +400,15 @@ WHERE p.activo = 1
             NumeroFactura = await GenerateInvoiceNumberAsync(DateTime.UtcNow),
             EstudianteId = student.EstudianteId,
             InscripcionId = enrollment.InscripcionId,
-            FechaEmision = DateTime.UtcNow,
+            Fecha = DateTime.UtcNow,
             FechaVencimiento = DateTime.UtcNow.AddDays(30),
-            Subtotal = enrollment.TotalCreditos * creditConfiguration.PrecioPorCredito,
-            Iva = 0,
+            Subtotal = enrollment.TotalCreditos * creditConfiguration.CostoPorCredito,
             Descuento = 0,
             Estado = "Pendiente"
         };
 
         invoice.Total = invoice.Subtotal;
+        invoice.BalancePendiente = invoice.Total;
         _context.Facturas.Add(invoice);
 
         // This second save writes the history rows and the invoice together, after the enrollment
@@ -425,16 +420,14 @@ WHERE p.activo = 1
             InscripcionId = enrollment.InscripcionId,
             FacturaId = invoice.FacturaId,
             NumeroFactura = invoice.NumeroFactura,
-            FechaInscripcion = enrollment.Fecha,
+            Fecha = enrollment.Fecha,
             Matricula = student.Matricula,
-            EstudianteNombre = student.NombreCompleto,
+            Estudiante = student.Nombres + " " + student.Apellidos,
             Carrera = (await _context.Carreras.AsNoTracking().FirstAsync(x => x.CarreraId == student.CarreraId)).Nombre,
-            TotalMaterias = enrollment.TotalMaterias,
+            Periodo = period.Nombre,
             TotalCreditos = enrollment.TotalCreditos,
-            Subtotal = invoice.Subtotal,
+            CostoPorCredito = creditConfiguration.CostoPorCredito,
             Total = invoice.Total,
-            BalancePendiente = invoice.Total,
-            EstadoFactura = invoice.Estado,
             Materias = subjects.Select(subject => new InscripcionMateriaComprobanteDto
             {
                 MateriaId = subject.MateriaId,
@@ -465,7 +458,7 @@ WHERE p.activo = 1
                 Estudiante = x.Estudiante.Nombres + " " + x.Estudiante.Apellidos,
                 Carrera = x.Estudiante.Carrera.Nombre,
                 Periodo = x.PeriodoAcademico.Nombre,
-                x.TotalMaterias,
+                TotalMaterias = x.Detalles.Count,
                 x.TotalCreditos,
                 x.Estado,
                 x.PeriodoAcademicoId
@@ -505,7 +498,7 @@ WHERE p.activo = 1
                 InscripcionId = x.InscripcionId!.Value,
                 NumeroFactura = x.NumeroFactura,
                 Total = x.Total,
-                Balance = x.Balance
+                Balance = x.BalancePendiente
             })
             .ToListAsync();
 
@@ -546,15 +539,15 @@ WHERE p.activo = 1
                 x.InscripcionId,
                 x.Fecha,
                 x.Estado,
-                x.TotalMaterias,
+                TotalMaterias = x.Detalles.Count,
                 x.TotalCreditos,
-                x.Observaciones,
-                x.CreadoEn,
                 Matricula = x.Estudiante.Matricula,
                 Estudiante = x.Estudiante.Nombres + " " + x.Estudiante.Apellidos,
-                x.Estudiante.Cedula,
+                x.Estudiante.Documento,
                 Carrera = x.Estudiante.Carrera.Nombre,
                 Periodo = x.PeriodoAcademico.Nombre,
+                PeriodoInicio = x.PeriodoAcademico.FechaInicio,
+                PeriodoFin = x.PeriodoAcademico.FechaFin,
                 x.PeriodoAcademicoId
             })
             .FirstOrDefaultAsync()
@@ -568,12 +561,21 @@ WHERE p.activo = 1
             {
                 FacturaId = x.FacturaId,
                 NumeroFactura = x.NumeroFactura,
-                Fecha = x.FechaEmision,
+                Fecha = x.Fecha,
                 Estado = x.Estado,
                 Total = x.Total,
-                Balance = x.Balance
+                Balance = x.BalancePendiente
             })
             .ToListAsync();
+
+        // The receipt and the page show the enrolment's newest invoice, as the list does; only
+        // payments that are not voided block voiding the enrolment.
+        var factura = await _context.Facturas
+            .AsNoTracking()
+            .Where(x => x.InscripcionId == inscripcionId)
+            .OrderByDescending(x => x.NumeroFactura)
+            .Select(x => new { x.FacturaId, x.NumeroFactura, x.Subtotal, x.Descuento, x.Total, x.BalancePendiente, TienePagos = x.Pagos.Any(p => p.Anulacion == null) })
+            .FirstOrDefaultAsync();
 
         var detalles = await _context.InscripcionDetalles
             .AsNoTracking()
@@ -598,13 +600,20 @@ WHERE p.activo = 1
             Estado = inscripcion.Estado,
             Matricula = inscripcion.Matricula,
             Estudiante = inscripcion.Estudiante,
-            Cedula = inscripcion.Cedula,
+            Documento = inscripcion.Documento,
             Carrera = inscripcion.Carrera,
             Periodo = inscripcion.Periodo,
+            PeriodoInicio = inscripcion.PeriodoInicio,
+            PeriodoFin = inscripcion.PeriodoFin,
             TotalMaterias = inscripcion.TotalMaterias,
             TotalCreditos = inscripcion.TotalCreditos,
-            Observaciones = inscripcion.Observaciones,
-            CreadoEn = inscripcion.CreadoEn,
+            FacturaId = factura?.FacturaId ?? 0,
+            NumeroFactura = factura?.NumeroFactura ?? "Sin factura",
+            Subtotal = factura?.Subtotal ?? 0,
+            Descuento = factura?.Descuento ?? 0,
+            Total = factura?.Total ?? 0,
+            BalancePendiente = factura?.BalancePendiente ?? 0,
+            TienePagos = factura?.TienePagos ?? false,
             Materias = detalles,
             Facturas = facturas
         };
@@ -623,13 +632,6 @@ WHERE p.activo = 1
                 x.Fecha
             })
             .ToListAsync();
-
-        // Enrollments that appear in AnulacionesInscripcion are added to the count of those in the
-        // Anulada state below.
-        var anulacionInscripciones = await _context.AnulacionesInscripcion
-            .AsNoTracking()
-            .Select(x => x.InscripcionId)
-            .ToHashSetAsync();
 
         // Load enrollment details to get real subject credits
         var allEnrollmentIds = inscripciones.Select(x => x.InscripcionId).ToList();
@@ -655,8 +657,7 @@ WHERE p.activo = 1
             .AsNoTracking()
             .Include(x => x.Anulacion)
             .Where(x => x.Anulacion == null)
-            .Join(_context.PagoAplicaciones.AsNoTracking(), p => p.PagoId, pa => pa.PagoId, (p, pa) => new { p, pa })
-            .Join(_context.Facturas.AsNoTracking(), x => x.pa.FacturaId, f => f.FacturaId, (x, f) => new { x.p.Monto, f.InscripcionId })
+            .Join(_context.Facturas.AsNoTracking(), p => p.FacturaId, f => f.FacturaId, (p, f) => new { p.Monto, f.InscripcionId })
             .Where(x => x.InscripcionId != null)
             .Select(x => new { x.Monto })
             .ToListAsync();
@@ -667,10 +668,10 @@ WHERE p.activo = 1
         {
             TotalesInscripciones = inscripciones.Count,
             InscripcionesActivas = inscripciones.Count(x => x.Estado != "Anulada"),
-            Anuladas = inscripciones.Count(x => x.Estado == "Anulada") + anulacionInscripciones.Count,
+            Anuladas = inscripciones.Count(x => x.Estado == "Anulada"),
             Procesadas = inscripciones.Count(x => x.Estado == "Procesada"),
             Pendientes = inscripciones.Count(x => x.Estado == "Pendiente"),
-            TotalCreditosInscritos = totalCreditosInscritos,
+            CreditosInscritos = totalCreditosInscritos,
             TotalPagadoAplicado = totalPagadoAplicado,
             PeriodoActivo = inscripciones
                 .Where(x => x.PeriodoAcademicoId != null && _context.PeriodosAcademicos.Any(p => p.PeriodoAcademicoId == x.PeriodoAcademicoId && p.Activo))
@@ -679,82 +680,51 @@ WHERE p.activo = 1
         };
     }
 
-    public async Task AnularInscripcionAsync(int inscripcionId, string? motivo = null)
-    {
-        // Removing history, deleting details and updating the invoice and enrollment happen in one
-        // transaction, so a failure at any step leaves the enrollment as it was.
-        await using var transaction = await _context.Database.BeginTransactionAsync();
+    public async Task<InscripcionResumenProfesionalDto> ObtenerResumenProfesionalAsync() {
+        // The active period is the active row with the latest FechaInicio, in case several are
+        // flagged active.
+        var period = await _context.PeriodosAcademicos
+            .AsNoTracking()
+            .Where(x => x.Activo)
+            .OrderByDescending(x => x.FechaInicio)
+            .FirstOrDefaultAsync();
 
-        var enrollment = await _context.Inscripciones
-            .Include(x => x.Detalles)
-            .FirstOrDefaultAsync(x => x.InscripcionId == inscripcionId)
-            ?? throw new InvalidOperationException("La inscripción indicada no existe.");
+        // With no active period, the summary is a default DTO rather than an error.
+        if (period is null)
+            return new InscripcionResumenProfesionalDto();
 
-        // Only Procesada enrollments, in any letter case, can be cancelled; a second cancellation
-        // fails here because the state is already Anulada.
-        if (!string.Equals(enrollment.Estado, "Procesada", StringComparison.OrdinalIgnoreCase))
-        {
-            throw new InvalidOperationException("Solo se pueden anular inscripciones procesadas.");
-        }
-
-        var invoice = await _context.Facturas
-            .FirstOrDefaultAsync(x => x.InscripcionId == inscripcionId);
-        if (invoice != null)
-        {
-            var hasActiveApplications = await _context.PagoAplicaciones
-                .AnyAsync(x => x.FacturaId == invoice.FacturaId);
-
-            // Any recorded payment amount or any application row on the invoice blocks
-            // cancellation, so money already received is never tied to a cancelled enrollment.
-            if (invoice.AmountPaid > 0 || hasActiveApplications)
-            {
-                throw new InvalidOperationException("No se puede anular la inscripción porque ya tiene pagos aplicados en su factura.");
-            }
-        }
-
-        var detailSubjectIds = enrollment.Detalles
-            .Select(x => x.MateriaId)
-            .ToList();
-
-        var historyRecords = await _context.HistorialMaterias
-            .Where(x => x.EstudianteId == enrollment.EstudianteId &&
-                        x.PeriodoAcademicoId == enrollment.PeriodoAcademicoId &&
-                        detailSubjectIds.Contains(x.MateriaId))
+        var inscripciones = await _context.Inscripciones
+            .AsNoTracking()
+            .Where(x => x.PeriodoAcademicoId == period.PeriodoAcademicoId && x.Estado != "Anulada")
+            .Select(x => new {
+                x.InscripcionId,
+                x.EstudianteId,
+                x.TotalCreditos
+            })
             .ToListAsync();
 
-        // Once a subject has a final result, the enrollment stays in place; only rows that are
-        // still in progress, such as Cursando, are removed below.
-        if (historyRecords.Any(x => x.Estado == "Aprobada" || x.Estado == "Reprobada" || x.Estado == "Retirada" || x.Estado == "Incompleta"))
-        {
-            throw new InvalidOperationException("No se puede anular la inscripción porque ya existen resultados registrados en materias.");
-        }
+        var enrollmentIds = inscripciones.Select(x => x.InscripcionId).ToList();
 
-        _context.HistorialMaterias.RemoveRange(historyRecords);
+        // The invoice query is skipped when there are no enrollments, and the billed total then
+        // sums to 0.
+        var acreditaciones = enrollmentIds.Count == 0
+            ? new List<decimal>()
+            : await _context.Facturas
+                .AsNoTracking()
+                .Where(x => x.InscripcionId.HasValue
+                         && enrollmentIds.Contains(x.InscripcionId.Value)
+                         && x.Estado != "Anulada")
+                .Select(x => x.Total)
+                .ToListAsync();
 
-        // ExecuteDeleteAsync runs at once inside the open transaction and does not pass through
-        // the change tracker, so the detail rows are gone before SaveChangesAsync.
-        var detailCount = await _context.InscripcionDetalles
-            .Where(x => x.InscripcionId == inscripcionId)
-            .ExecuteDeleteAsync();
-
-        if (invoice != null)
-        {
-            invoice.Estado = "Anulada";
-            // The invoice is zeroed and marked Anulada but kept, so its number stays taken in the
-            // monthly sequence.
-            invoice.Total = 0;
-            invoice.Subtotal = 0;
-        }
-
-        enrollment.Estado = "Anulada";
-        enrollment.TotalMaterias = 0;
-        enrollment.TotalCreditos = 0;
-        enrollment.Observaciones = string.IsNullOrWhiteSpace(motivo)
-            ? "Inscripción anulada desde el panel profesional"
-            : motivo;
-
-        await _context.SaveChangesAsync();
-        await transaction.CommitAsync();
+        return new InscripcionResumenProfesionalDto {
+            PeriodoActivo = period.Nombre,
+            FechaFinPeriodo = period.FechaFin,
+            InscripcionesActivas = inscripciones.Count,
+            EstudiantesInscritos = inscripciones.Select(x => x.EstudianteId).Distinct().Count(),
+            CreditosInscritos = inscripciones.Sum(x => x.TotalCreditos),
+            TotalFacturado = acreditaciones.Sum()
+        };
     }
 
     /// <summary>

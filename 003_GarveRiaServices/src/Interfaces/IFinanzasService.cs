@@ -13,7 +13,10 @@ public interface IFinanzasService
 
     Task<FacturaResumenDto> ObtenerResumenFacturasAsync();
 
-    Task<FacturaDetalleDto> ObtenerFacturaDetalleAsync(int facturaId);
+    /// <summary>
+    /// Null when the invoice does not exist.
+    /// </summary>
+    Task<FacturaDetalleDto?> ObtenerFacturaDetalleAsync(int facturaId);
 
     Task<List<PagoListaDto>> BuscarPagosAsync(
         string? filtro = null,

@@ -29,4 +29,18 @@ public interface IInscripcionService
     /// The void reason is optional here, unlike other void operations.
     /// </summary>
     Task AnularInscripcionAsync(int inscripcionId, string? motivo = null);
+
+    // The fullest version of each job, which InscripcionPage calls.
+    Task<List<InscripcionEstudianteDto>> BuscarEstudiantesAsync(string? filtro);
+
+    Task<InscripcionPreparacionDto> PrepararAsync(int estudianteId);
+
+    Task<InscripcionResultadoDto> CrearAsync(InscripcionCrearDto solicitud);
+
+    Task<List<InscripcionListaDto>> ObtenerInscripcionesAsync(
+        string filtro,
+        string estado,
+        int? periodoAcademicoId = null);
+
+    Task<InscripcionResumenProfesionalDto> ObtenerResumenProfesionalAsync();
 }

@@ -82,7 +82,7 @@ public partial class InscripcionPage : Page
 
     private async Task LoadSummaryAsync()
     {
-        var summary = await _service.ObtenerResumenAsync();
+        var summary = await _service.ObtenerResumenProfesionalAsync();
 
         TxtPeriodoActivo.Text = summary.PeriodoActivo;
         TxtPeriodoVigencia.Text = summary.FechaFinPeriodo.HasValue
@@ -97,7 +97,7 @@ public partial class InscripcionPage : Page
 
     private async Task LoadStudentsAsync()
     {
-        var students = await _service.BuscarEstudiantesElegiblesAsync(
+        var students = await _service.BuscarEstudiantesAsync(
             TxtBuscarEstudiante.Text);
 
         GridEstudiantes.ItemsSource = students;
@@ -120,7 +120,7 @@ public partial class InscripcionPage : Page
         var state = (CmbEstadoHistorial.SelectedItem as ComboBoxItem)?.Content?.ToString()
                     ?? "Todos";
 
-        var history = await _service.BuscarInscripcionesAsync(
+        var history = await _service.ObtenerInscripcionesAsync(
             TxtBuscarHistorial.Text,
             state,
             null);
@@ -185,7 +185,7 @@ public partial class InscripcionPage : Page
         await ExecuteSafeAsync(
             async () =>
             {
-                _preparation = await _service.PrepararInscripcionAsync(student.EstudianteId);
+                _preparation = await _service.PrepararAsync(student.EstudianteId);
                 _allSubjects = _preparation.Materias.ToList();
                 _selectedSubjects.Clear();
 
@@ -371,7 +371,7 @@ public partial class InscripcionPage : Page
         await ExecuteSafeAsync(
             async () =>
             {
-                var created = await _service.CrearInscripcionAsync(
+                var created = await _service.CrearAsync(
                     new InscripcionCrearDto
                     {
                         EstudianteId = _preparation.EstudianteId,
@@ -600,7 +600,7 @@ public partial class InscripcionPage : Page
                     // reflect the latest data; the chosen subjects are kept and not rechecked
                     // against the refreshed limit.
                     var selectedStudentId = _preparation.EstudianteId;
-                    _preparation = await _service.PrepararInscripcionAsync(selectedStudentId);
+                    _preparation = await _service.PrepararAsync(selectedStudentId);
                     _allSubjects = _preparation.Materias.ToList();
                     FilterSubjects();
                     UpdateSelectionTotals();
