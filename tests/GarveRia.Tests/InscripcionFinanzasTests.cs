@@ -3,6 +3,8 @@ using GarveRia.Data.Runtime;
 using GarveRia.Services.DTOs;
 using GarveRia.Services.Implementations;
 using Microsoft.EntityFrameworkCore;
+using UglyToad.PdfPig;
+using UglyToad.PdfPig.DocumentLayoutAnalysis.TextExtractor;
 using Xunit;
 
 namespace GarveRia.Tests;
@@ -221,5 +223,44 @@ public class InscripcionFinanzasTests
         var aplicado = Assert.Single(detalle.Pagos);
         Assert.Equal((pago.NumeroRecibo, "Aplicado", "Primer abono"), (aplicado.NumeroRecibo, aplicado.Estado, aplicado.Observacion));
         Assert.Null(await service.ObtenerFacturaDetalleAsync(999));
+    }
+
+    [Fact]
+    public async Task Documentos_ReceiptInvoicePaymentAndCashClosingPdfsCarryNumbersAndTotals()
+    {
+        using var e = await Escenario.CreateAsync();
+        var creada = await e.InscribirAsync();
+        var finanzas = e.Finanzas();
+        var caja = await finanzas.AbrirCajaAsync(new CajaAperturaDto { MontoInicial = 500m });
+        var pago = await finanzas.RegistrarPagoAsync(new PagoRegistrarDto { FacturaId = creada.FacturaId, Monto = 4000m });
+        var cerrada = await finanzas.CerrarCajaAsync(new CajaCierreDto { CajaSesionId = caja.CajaSesionId, MontoContado = 4450m });
+        var documentos = new FinanzasDocumentoService();
+        var carpeta = Path.Combine(e.Db.Root, "docs");
+
+        var comprobante = Path.Combine(carpeta, "inscripcion.pdf");
+        var detalle = await e.Inscripciones().ObtenerDetalleAsync(creada.InscripcionId);
+        new InscripcionComprobanteService().GenerarPdf(detalle, comprobante);
+        AssertPdf(comprobante, $"Inscripción #{creada.InscripcionId}", "Ana Pérez", "001-1234567-8", "ISW-102", creada.NumeroFactura, 15000m.ToString("C2"), 11000m.ToString("C2"));
+
+        var factura = (await finanzas.ObtenerFacturaDetalleAsync(creada.FacturaId))!;
+        var facturaPdf = Path.Combine(carpeta, "factura.pdf");
+        documentos.GenerarFacturaPdf(factura, facturaPdf);
+        AssertPdf(facturaPdf, creada.NumeroFactura, "Programación I", pago.NumeroRecibo, $"RD$ {15000m:N2}", $"RD$ {11000m:N2}");
+
+        var reciboPdf = Path.Combine(carpeta, "recibo.pdf");
+        documentos.GenerarReciboPdf(Assert.Single(factura.Pagos), factura, reciboPdf);
+        AssertPdf(reciboPdf, pago.NumeroRecibo, creada.NumeroFactura, $"RD$ {4000m:N2}");
+
+        var cierrePdf = Path.Combine(carpeta, "cierre.pdf");
+        documentos.GenerarCierreCajaPdf(cerrada, await finanzas.ObtenerMovimientosCajaAsync(caja.CajaSesionId), cierrePdf);
+        AssertPdf(cierrePdf, $"Caja #{caja.CajaSesionId}", pago.NumeroRecibo, $"RD$ {4500m:N2}", $"RD$ {-50m:N2}");
+    }
+
+    private static void AssertPdf(string path, params string[] expected)
+    {
+        using var pdf = PdfDocument.Open(path);
+        var text = string.Concat(pdf.GetPages().Select(p => ContentOrderTextExtractor.GetText(p)));
+        static string Compact(string value) => string.Concat(value.Where(c => !char.IsWhiteSpace(c)));
+        Assert.All(expected, x => Assert.Contains(Compact(x), Compact(text)));
     }
 }
