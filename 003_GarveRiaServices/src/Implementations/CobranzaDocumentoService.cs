@@ -23,7 +23,10 @@ public sealed class CobranzaDocumentoService : ICobranzaDocumentoService
         {
             document.Page(page =>
             {
-                ConfigurarPagina(page);
+                // Landscape, like the amortization table, so the money columns fit on one line.
+                page.Size(PageSizes.A4.Landscape());
+                page.Margin(28);
+                page.DefaultTextStyle(x => x.FontSize(9));
                 page.Header().Element(container => Encabezado(container, "Estado de cuenta", estadoCuenta.Matricula));
                 page.Content().PaddingVertical(18).Column(content =>
                 {
@@ -50,13 +53,13 @@ public sealed class CobranzaDocumentoService : ICobranzaDocumentoService
                     {
                         table.ColumnsDefinition(columns =>
                         {
-                            columns.ConstantColumn(58);
-                            columns.ConstantColumn(56);
-                            columns.ConstantColumn(92);
+                            columns.ConstantColumn(66);
+                            columns.ConstantColumn(64);
+                            columns.ConstantColumn(118);
                             columns.RelativeColumn();
-                            columns.ConstantColumn(66);
-                            columns.ConstantColumn(66);
-                            columns.ConstantColumn(70);
+                            columns.ConstantColumn(96);
+                            columns.ConstantColumn(96);
+                            columns.ConstantColumn(96);
                         });
                         table.Header(header =>
                         {
@@ -94,12 +97,12 @@ public sealed class CobranzaDocumentoService : ICobranzaDocumentoService
                             table.ColumnsDefinition(columns =>
                             {
                                 columns.RelativeColumn();
-                                columns.ConstantColumn(58);
-                                columns.ConstantColumn(58);
-                                columns.ConstantColumn(72);
-                                columns.ConstantColumn(72);
-                                columns.ConstantColumn(72);
-                                columns.ConstantColumn(62);
+                                columns.ConstantColumn(66);
+                                columns.ConstantColumn(66);
+                                columns.ConstantColumn(96);
+                                columns.ConstantColumn(96);
+                                columns.ConstantColumn(96);
+                                columns.ConstantColumn(76);
                             });
                             table.Header(header =>
                             {
@@ -132,13 +135,13 @@ public sealed class CobranzaDocumentoService : ICobranzaDocumentoService
                             table.ColumnsDefinition(columns =>
                             {
                                 columns.RelativeColumn();
-                                columns.ConstantColumn(30);
-                                columns.ConstantColumn(62);
-                                columns.ConstantColumn(70);
-                                columns.ConstantColumn(70);
-                                columns.ConstantColumn(62);
-                                columns.ConstantColumn(70);
-                                columns.ConstantColumn(58);
+                                columns.ConstantColumn(34);
+                                columns.ConstantColumn(66);
+                                columns.ConstantColumn(96);
+                                columns.ConstantColumn(96);
+                                columns.ConstantColumn(86);
+                                columns.ConstantColumn(96);
+                                columns.ConstantColumn(76);
                             });
                             table.Header(header =>
                             {
@@ -312,6 +315,9 @@ public sealed class CobranzaDocumentoService : ICobranzaDocumentoService
         workbook.SaveAs(rutaArchivo);
     }
 
+    /// <summary>
+    /// Portrait setup of the agreement; the statement sets its own landscape page.
+    /// </summary>
     private static void ConfigurarPagina(PageDescriptor page)
     {
         page.Size(PageSizes.A4);
