@@ -4,7 +4,10 @@ using GarveRia.Data.Runtime;
 using GarveRia.Security.Services;
 using GarveRia.Services.DTOs;
 using GarveRia.Services.Implementations;
+using ClosedXML.Excel;
 using Microsoft.EntityFrameworkCore;
+using UglyToad.PdfPig;
+using UglyToad.PdfPig.DocumentLayoutAnalysis.TextExtractor;
 using Xunit;
 
 namespace GarveRia.Tests;
@@ -22,6 +25,7 @@ public class CreditoBecaCobranzaTests
         public UserSessionContext Session { get; } = new();
         public int EstudianteId { get; private set; }
         public int FacturaId { get; private set; }
+        public string NumeroFactura { get; private set; } = string.Empty;
 
         public static async Task<World> CreateAsync()
         {
@@ -32,20 +36,19 @@ public class CreditoBecaCobranzaTests
             var login = await auth.LoginAsync("admin", "Clave-Segura-2025");
             world.Session.Start(login.UserId!.Value, login.UserName, login.FullName);
 
-            var carreraId = await context.Carreras.Select(x => x.CarreraId).FirstAsync();
-            var periodoId = await context.PeriodosAcademicos.Select(x => x.PeriodoAcademicoId).FirstAsync();
-            var student = new Estudiante { Matricula = "2025-0001", Nombres = "Beto", Apellidos = "Pérez", Documento = "001-1234567-8", Telefono = "809-555-0101", Email = "beto@example.com", CarreraId = carreraId };
-            context.Estudiantes.Add(student);
+            // The catalogue is seeded; the invoice comes from an enrolment: 4 credits at 2,500.
+            var carrera = new Carrera { Codigo = "ADM", Nombre = "Administración", TotalCreditos = 4 };
+            var materia = new Materia { Codigo = "ADM-101", Nombre = "Contabilidad I", Creditos = 4, Carrera = carrera, SemestreRecomendado = 1 };
+            var student = new Estudiante { Matricula = "2025-0001", Nombres = "Beto", Apellidos = "Pérez", Documento = "001-1234567-8", Telefono = "809-555-0101", Email = "beto@example.com", Carrera = carrera };
+            context.AddRange(materia, student);
             await context.SaveChangesAsync();
-            var enrolment = new Inscripcion { EstudianteId = student.EstudianteId, PeriodoAcademicoId = periodoId, TotalCreditos = 4 };
-            context.Inscripciones.Add(enrolment);
-            await context.SaveChangesAsync();
-            var invoice = new Factura { NumeroFactura = "FAC-0001", EstudianteId = student.EstudianteId, InscripcionId = enrolment.InscripcionId, FechaVencimiento = DateTime.Today.AddDays(30), Subtotal = 10000m, Total = 10000m, BalancePendiente = 10000m };
-            context.Facturas.Add(invoice);
-            context.CajasSesiones.Add(new CajaSesion { MontoInicial = 0, UsuarioAperturaId = world.Session.UsuarioId });
-            await context.SaveChangesAsync();
+            var inscripciones = new InscripcionService(world.NewContext());
+            var preparacion = await inscripciones.PrepararAsync(student.EstudianteId);
+            var inscripcion = await inscripciones.CrearAsync(new InscripcionCrearDto { EstudianteId = student.EstudianteId, PeriodoAcademicoId = preparacion.PeriodoAcademicoId, MateriaIds = [materia.MateriaId] });
+            await world.Finanzas().AbrirCajaAsync(new CajaAperturaDto { MontoInicial = 0 });
             world.EstudianteId = student.EstudianteId;
-            world.FacturaId = invoice.FacturaId;
+            world.FacturaId = inscripcion.FacturaId;
+            world.NumeroFactura = inscripcion.NumeroFactura;
             return world;
         }
 
@@ -56,6 +59,7 @@ public class CreditoBecaCobranzaTests
             return context;
         }
 
+        public FinanzasService Finanzas() => new(NewContext(), Session);
         public CreditoService Creditos() => new(NewContext(), Session);
         public BecaService Becas() => new(NewContext(), Session);
         public CobranzaService Cobranza() => new(NewContext(), Session, Creditos());
@@ -137,6 +141,14 @@ public class CreditoBecaCobranzaTests
         Assert.Equal(saldoAntes, credit.SaldoPendiente);
         var invoice = await w.InvoiceAsync();
         Assert.Equal(("Pendiente", invoice.Total), (invoice.Estado, invoice.BalancePendiente));
+
+        var documentos = new CreditoDocumentoService();
+        var contrato = Path.Combine(w.Db.Root, "Documentos", "contrato.pdf");
+        documentos.GenerarContratoPdf(credit, contrato);
+        AssertPdf(contrato, "Contrato de financiamiento estudiantil", credit.NumeroCredito, "Beto Pérez", "001-1234567-8", w.NumeroFactura, $"RD$ {credit.InteresTotal:N2}", "Página 1 de 1");
+        var tabla = Path.Combine(w.Db.Root, "Documentos", "amortizacion.pdf");
+        documentos.GenerarTablaAmortizacionPdf(credit, tabla);
+        AssertPdf(tabla, "Tabla de amortización", credit.NumeroCredito, credit.Cuotas[^1].FechaVencimiento.ToString("dd/MM/yyyy"), $"RD$ {credit.Cuotas[^1].MontoCuota:N2}", $"RD$ {credit.SaldoPendiente:N2}");
     }
 
     [Fact]
@@ -224,15 +236,9 @@ public class CreditoBecaCobranzaTests
         var programa = await w.Becas().GuardarProgramaAsync(new BecaProgramaGuardarDto { Nombre = "Convenio empresa", TipoBeneficio = "Convenio", Modalidad = "Monto fijo", MontoFijo = 1000m, RequiereAprobacion = false });
         var asignacion = await w.Becas().CrearAsignacionAsync(new BecaAsignacionCrearDto { BecaDescuentoId = programa.BecaDescuentoId, EstudianteId = w.EstudianteId });
         await w.Becas().AplicarAsync(asignacion.BecaAsignacionId, w.FacturaId);
-        await w.ExecuteAsync(async c =>
-        {
-            c.Pagos.Add(new Pago { FacturaId = w.FacturaId, NumeroRecibo = "REC-0001", Monto = 2000m, TipoPago = "Efectivo" });
-            var invoice = await c.Facturas.SingleAsync(x => x.FacturaId == w.FacturaId);
-            invoice.BalancePendiente = 7000m;
-            invoice.Estado = "Parcial";
-            // Ten days past due.
-            invoice.FechaVencimiento = DateTime.Today.AddDays(-10);
-        });
+        await w.Finanzas().RegistrarPagoAsync(new PagoRegistrarDto { FacturaId = w.FacturaId, Monto = 2000m });
+        // Ten days past due.
+        await w.ExecuteAsync(async c => (await c.Facturas.SingleAsync(x => x.FacturaId == w.FacturaId)).FechaVencimiento = DateTime.Today.AddDays(-10));
 
         var fila = Assert.Single(await w.Cobranza().BuscarCarteraAsync());
         Assert.Equal((w.EstudianteId, 7000m, 7000m, 10, "Mora 1-30"), (fila.EstudianteId, fila.BalancePendiente, fila.BalanceVencido, fila.DiasMoraMaximos, fila.NivelRiesgo));
@@ -253,7 +259,7 @@ public class CreditoBecaCobranzaTests
             EstudianteId = w.EstudianteId, FacturaId = w.FacturaId, TipoContacto = "Llamada", Resultado = "Compromiso de pago",
             FechaCompromisoPago = DateTime.Today.AddDays(5), MontoCompromisoPago = 3000m, Observaciones = "Pagará la próxima semana"
         });
-        Assert.Equal(("FAC-0001", "Ana Admin"), (gestion.Factura, gestion.Usuario));
+        Assert.Equal((w.NumeroFactura, "Ana Admin"), (gestion.Factura, gestion.Usuario));
 
         var acuerdo = await w.Cobranza().CrearAcuerdoAsync(new AcuerdoPagoCrearDto { EstudianteId = w.EstudianteId, FacturaId = w.FacturaId, FechaPrimeraCuota = DateTime.Today.AddDays(7), Frecuencia = "Mensual", CantidadCuotas = 3 });
         Assert.Equal((7000m, "Activo"), (acuerdo.MontoAcordado, acuerdo.Estado));
@@ -266,9 +272,33 @@ public class CreditoBecaCobranzaTests
         Assert.True(Assert.Single(estado.Facturas).TieneAcuerdoActivo);
         await Assert.ThrowsAsync<InvalidOperationException>(() => w.Cobranza().CrearAcuerdoAsync(new AcuerdoPagoCrearDto { EstudianteId = w.EstudianteId, FacturaId = w.FacturaId, FechaPrimeraCuota = DateTime.Today.AddDays(7), CantidadCuotas = 3 }));
 
+        var documentos = new CobranzaDocumentoService();
+        var estadoPdf = Path.Combine(w.Db.Root, "Cobranza", "estado.pdf");
+        documentos.GenerarEstadoCuentaPdf(estado, estadoPdf);
+        AssertPdf(estadoPdf, "Estado de cuenta", "2025-0001", "Beto Pérez", w.NumeroFactura, "Beca, descuento o convenio aplicado", $"RD$ {9000m:N2}", $"RD$ {7000m:N2}", "Preventivo");
+        var acuerdoPdf = Path.Combine(w.Db.Root, "Cobranza", "acuerdo.pdf");
+        documentos.GenerarAcuerdoPagoPdf(estado, Assert.Single(estado.Acuerdos), acuerdoPdf);
+        AssertPdf(acuerdoPdf, "Acuerdo de pago", acuerdo.NumeroAcuerdo, w.NumeroFactura, acuerdo.Cuotas[2].FechaVencimiento.ToString("dd/MM/yyyy"), $"RD$ {2333.34m:N2}");
+        var carteraXlsx = Path.Combine(w.Db.Root, "Cobranza", "cartera.xlsx");
+        documentos.GenerarCarteraExcel(await w.Cobranza().BuscarCarteraAsync(), carteraXlsx);
+        using (var workbook = new XLWorkbook(carteraXlsx))
+        {
+            var sheet = workbook.Worksheet("Cartera");
+            Assert.Equal(("Matrícula", "2025-0001", 7000m, "Preventivo", "Sí"), (sheet.Cell(1, 1).GetString(), sheet.Cell(2, 1).GetString(), sheet.Cell(2, 8).GetValue<decimal>(), sheet.Cell(2, 11).GetString(), sheet.Cell(2, 15).GetString()));
+            Assert.True(sheet.Cell(3, 1).IsEmpty());
+        }
+
         await Assert.ThrowsAsync<InvalidOperationException>(() => w.Cobranza().CancelarAcuerdoAsync(acuerdo.AcuerdoPagoId, "no"));
         await w.Cobranza().CancelarAcuerdoAsync(acuerdo.AcuerdoPagoId, "El estudiante pidió financiamiento");
         estado = (await w.Cobranza().ObtenerEstadoCuentaAsync(w.EstudianteId))!;
         Assert.Equal("Cancelado", Assert.Single(estado.Acuerdos).Estado);
+    }
+
+    private static void AssertPdf(string path, params string[] expected)
+    {
+        using var pdf = PdfDocument.Open(path);
+        var text = string.Concat(pdf.GetPages().Select(p => ContentOrderTextExtractor.GetText(p)));
+        static string Compact(string value) => string.Concat(value.Where(c => !char.IsWhiteSpace(c)));
+        Assert.All(expected, x => Assert.Contains(Compact(x), Compact(text)));
     }
 }
