@@ -15,8 +15,9 @@ namespace GarveRia.Tests;
 public class CreditoBecaCobranzaTests
 {
     /// <summary>
-    /// A prepared database with a signed-in administrator, an open cash session and a student with
-    /// an invoice. Each service gets its own context, as App's transient registrations do.
+    /// A prepared database with a signed-in administrator, an open cash session and a student whose
+    /// 10,000 invoice comes from an enrolment. Each service gets its own context, as App's transient
+    /// registrations do.
     /// </summary>
     private sealed class World : IAsyncDisposable
     {
@@ -93,7 +94,7 @@ public class CreditoBecaCobranzaTests
     };
 
     [Fact]
-    public async Task Credito_OfferedRequestedApprovedPaidInOrderAndVoided()
+    public async Task Credito_OfferedRequestedApprovedPaidInOrderVoided_AndDocumentsWritten()
     {
         await using var w = await World.CreateAsync();
 
@@ -230,7 +231,7 @@ public class CreditoBecaCobranzaTests
     }
 
     [Fact]
-    public async Task Cobranza_PortfolioAlertsStatementContactAndAgreement()
+    public async Task Cobranza_PortfolioAlertsStatementContactAgreement_AndDocumentsWritten()
     {
         await using var w = await World.CreateAsync();
         var programa = await w.Becas().GuardarProgramaAsync(new BecaProgramaGuardarDto { Nombre = "Convenio empresa", TipoBeneficio = "Convenio", Modalidad = "Monto fijo", MontoFijo = 1000m, RequiereAprobacion = false });
