@@ -245,7 +245,7 @@ public class InscripcionFinanzasTests
         var factura = (await finanzas.ObtenerFacturaDetalleAsync(creada.FacturaId))!;
         var facturaPdf = Path.Combine(carpeta, "factura.pdf");
         documentos.GenerarFacturaPdf(factura, facturaPdf);
-        AssertPdf(facturaPdf, creada.NumeroFactura, "Programación I", pago.NumeroRecibo, $"RD$ {15000m:N2}", $"RD$ {11000m:N2}");
+        AssertPdf(facturaPdf, creada.NumeroFactura, "Programación I", "Ana Pérez", "Página 1 de 1", pago.NumeroRecibo, $"RD$ {15000m:N2}", $"RD$ {11000m:N2}");
 
         var reciboPdf = Path.Combine(carpeta, "recibo.pdf");
         documentos.GenerarReciboPdf(Assert.Single(factura.Pagos), factura, reciboPdf);
