@@ -3,7 +3,6 @@ using System.Windows;
 using System.Windows.Controls;
 using GarveRia.Services.DTOs;
 using GarveRia.Services.Interfaces;
-using GarveRia.WPF.Services;
 using GarveRia.WPF.UI;
 
 namespace GarveRia.WPF.Pages;

@@ -19,7 +19,7 @@ public static class ModernMessageBox
         return Show(messageBoxText, caption, button, MessageBoxImage.None);
     }
 
-    public static MessageBoxResult Show(string messageBoxText, string caption, MessageBoxButton button, MessageBoxImage icon)
+    public static MessageBoxResult Show(string messageBoxText, string caption, MessageBoxButton button = MessageBoxButton.OK, MessageBoxImage icon = MessageBoxImage.None)
     {
         // Mirrors the MessageBox.Show overloads so call sites can switch by changing only the
         // class name.
