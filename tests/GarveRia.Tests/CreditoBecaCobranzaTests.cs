@@ -171,6 +171,9 @@ public class CreditoBecaCobranzaTests
         await w.Creditos().AprobarAsync(second.CreditoEstudiantilId);
         await Assert.ThrowsAsync<InvalidOperationException>(() => w.Creditos().RegistrarPagoAsync(new CreditoPagoRegistrarDto { CreditoEstudiantilId = second.CreditoEstudiantilId, Monto = 500m, TipoPago = "Transferencia" }));
         await Assert.ThrowsAsync<InvalidOperationException>(() => w.Creditos().CancelarAsync(second.CreditoEstudiantilId, "abc"));
+        // Fifteen days overdue: the late fee accrues, and leaves the summary with the cancelled credit.
+        await w.ExecuteAsync(async c => (await c.CreditoCuotas.SingleAsync(x => x.CreditoEstudiantilId == second.CreditoEstudiantilId && x.NumeroCuota == 1)).FechaVencimiento = DateTime.Today.AddDays(-15));
+        Assert.True((await w.Creditos().ObtenerResumenAsync()).MoraPendiente > 0);
         await w.Creditos().CancelarAsync(second.CreditoEstudiantilId, "El estudiante pagará de contado");
         detail = (await w.Creditos().ObtenerDetalleAsync(second.CreditoEstudiantilId))!;
         Assert.Equal(("Cancelado", "El estudiante pagará de contado"), (detail.Estado, detail.MotivoCancelacion));
@@ -178,7 +181,7 @@ public class CreditoBecaCobranzaTests
         Assert.Equal((10000m, 10000m, "Pendiente"), (invoice.Total, invoice.BalancePendiente, invoice.Estado));
 
         var resumen = await w.Creditos().ObtenerResumenAsync();
-        Assert.Equal((0, 0), (resumen.SolicitudesPendientes, resumen.CreditosActivos));
+        Assert.Equal((0, 0, 0m), (resumen.SolicitudesPendientes, resumen.CreditosActivos, resumen.MoraPendiente));
     }
 
     [Fact]

@@ -150,7 +150,7 @@ public sealed class CreditoService : ICreditoService
             CreditosEnMora = credits.Count(x => x.Estado == "Mora"), CreditosPagados = credits.Count(x => x.Estado == "Pagado"),
             CapitalFinanciado = credits.Where(x => x.Estado is "Activo" or "Mora" or "Pagado").Sum(x => x.MontoFinanciado),
             CarteraPendiente = credits.Where(x => x.Estado is "Activo" or "Mora").Sum(x => x.SaldoPendiente),
-            MoraPendiente = credits.SelectMany(x => x.Cuotas).Sum(x => Math.Max(0, x.MoraGenerada - x.MoraPagada))
+            MoraPendiente = credits.Where(x => x.Estado is "Activo" or "Mora").SelectMany(x => x.Cuotas).Sum(x => Math.Max(0, x.MoraGenerada - x.MoraPagada))
         };
     }
 

@@ -221,12 +221,13 @@ public partial class CajaPage : Page
                 Observacion = TxtObservacionCierre.Text
             });
 
-            // The session returned by the close is kept as the selection, and the message below
-            // reads its Diferencia.
-            _cajaSeleccionada = cerrada;
             TxtMontoContado.Clear();
             TxtObservacionCierre.Clear();
             await CargarAsync();
+            // The session returned by the close is kept as the selection, and the message below
+            // reads its Diferencia. It is set after the reload, whose new history list clears any
+            // row selected before and with it _cajaSeleccionada.
+            _cajaSeleccionada = cerrada;
             ModernMessageBox.Show(
                 "Caja cerrada correctamente.\n\n" +
                 $"Diferencia registrada: {Money(_cajaSeleccionada.Diferencia)}",
