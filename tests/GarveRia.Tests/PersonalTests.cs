@@ -89,6 +89,12 @@ public class PersonalTests
         var finanzas = await service.ObtenerFinanzasAsync();
         Assert.Equal((10000m, 4000m, 6000m, 1, "Factura F-1"), (finanzas.TotalFacturado, finanzas.TotalPagado, finanzas.BalancePendiente, finanzas.FacturasPendientes, finanzas.ProximoConcepto));
         Assert.Equal(["Cargo", "Pago"], finanzas.MovimientosRecientes.Select(x => x.Tipo).Order().ToArray());
+
+        // An agreement in arrears ("Mora") still counts: its overdue instalment is the next due.
+        context.AcuerdosPago.Add(new AcuerdoPago { NumeroAcuerdo = "AC-1", EstudianteId = saved.EstudianteId, FacturaId = factura.FacturaId, Estado = "Mora",
+            Cuotas = { new AcuerdoPagoCuota { NumeroCuota = 1, FechaVencimiento = DateTime.Today.AddDays(-3), Monto = 2000m, Estado = "Vencida" } } });
+        await context.SaveChangesAsync();
+        Assert.Equal("Cuota 1 de acuerdo", (await service.ObtenerFinanzasAsync()).ProximoConcepto);
     }
 
     [Fact]

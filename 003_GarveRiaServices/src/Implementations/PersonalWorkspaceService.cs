@@ -425,7 +425,8 @@ public sealed class PersonalWorkspaceService : IPersonalWorkspaceService
 
     /// <summary>
     /// Picks the earliest unpaid commitment across open invoices, active or overdue loan
-    /// instalments and active payment-agreement instalments; ties on date go to the smaller amount.
+    /// instalments and active or overdue payment-agreement instalments; ties on date go to the
+    /// smaller amount.
     /// Returns null when nothing is owed.
     /// </summary>
     private async Task<PersonalDueItem?> GetNextDueAsync(int studentId, IReadOnlyCollection<Factura> invoices)
@@ -457,7 +458,7 @@ public sealed class PersonalWorkspaceService : IPersonalWorkspaceService
 
         var activeAgreementIds = await _context.AcuerdosPago
             .AsNoTracking()
-            .Where(x => x.EstudianteId == studentId && x.Estado == "Activo")
+            .Where(x => x.EstudianteId == studentId && (x.Estado == "Activo" || x.Estado == "Mora"))
             .Select(x => x.AcuerdoPagoId)
             .ToListAsync();
         if (activeAgreementIds.Count > 0)
