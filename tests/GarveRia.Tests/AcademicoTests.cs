@@ -96,6 +96,11 @@ public class AcademicoTests
         await service.CambiarEstadoCarreraAsync(carreraId, false);
         Assert.False((await service.BuscarCarrerasAsync(activa: false)).Single().Activa);
         Assert.Equal(1, (await service.ObtenerResumenCarrerasAsync()).Inactivas);
+
+        // SQLite's upper() leaves "ó" alone, so an accented name must be searched and compared folded alike.
+        await service.GuardarCarreraProfesionalAsync(new CarreraGuardarDto { Codigo = "EDU", Nombre = "Educación" });
+        Assert.Equal("EDU", Assert.Single(await service.BuscarCarrerasAsync("educación")).Codigo);
+        await Assert.ThrowsAsync<InvalidOperationException>(() => service.GuardarCarreraProfesionalAsync(new CarreraGuardarDto { Codigo = "EDU-2", Nombre = "Educación" }));
     }
 
     [Fact]
@@ -111,6 +116,7 @@ public class AcademicoTests
         await service.GuardarPrerrequisitosMateriaAsync(avanzada.MateriaId, [basica.MateriaId]);
         Assert.Equal([basica.MateriaId], await service.ObtenerPrerrequisitosMateriaAsync(avanzada.MateriaId));
         Assert.Equal(2, (await service.BuscarMateriasAsync(carreraId: carreraId)).Count);
+        Assert.Equal("MAT-101", Assert.Single(await service.BuscarMateriasAsync("matemática")).Codigo);
 
         var pensum = await service.ObtenerPensumProfesionalAsync(carreraId);
         Assert.Equal(["ADM-101:1:Sin prerrequisitos", "ADM-201:2:ADM-101"], pensum.Select(x => $"{x.Codigo}:{x.Semestre}:{x.Prerrequisitos}"));
@@ -148,6 +154,9 @@ public class AcademicoTests
 
         await Assert.ThrowsAsync<InvalidOperationException>(() => service.GuardarPeriodoProfesionalAsync(new PeriodoGuardarDto { Nombre = "2030-1", FechaInicio = new DateTime(2031, 1, 1), FechaFin = new DateTime(2031, 5, 1) }));
         await Assert.ThrowsAsync<InvalidOperationException>(() => service.GuardarPeriodoProfesionalAsync(new PeriodoGuardarDto { Nombre = "2031-1", FechaInicio = new DateTime(2031, 5, 1), FechaFin = new DateTime(2031, 1, 1) }));
+        await service.GuardarPeriodoProfesionalAsync(new PeriodoGuardarDto { Nombre = "Verano académico", FechaInicio = new DateTime(2031, 6, 1), FechaFin = new DateTime(2031, 8, 1) });
+        Assert.Single(await service.BuscarPeriodosAsync("académico"));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => service.GuardarPeriodoProfesionalAsync(new PeriodoGuardarDto { Nombre = "Verano académico", FechaInicio = new DateTime(2032, 6, 1), FechaFin = new DateTime(2032, 8, 1) }));
     }
 
     [Fact]
@@ -162,7 +171,7 @@ public class AcademicoTests
         await NuevoEstudianteAsync(service, carreraId, "Luis", "002-7654321-0");
         Assert.Equal($"UC-{DateTime.Today:yyyy}-00001", ana.Matricula);
 
-        var encontrado = Assert.Single(await service.BuscarEstudiantesAsync("ana", "Todos", carreraId));
+        var encontrado = Assert.Single(await service.BuscarEstudiantesAsync("maría", "Todos", carreraId));
         Assert.Equal(("Ana María Pérez Gómez", "001-1234567-8", "Carrera general", 0), (encontrado.NombreCompleto, encontrado.Documento, encontrado.Carrera, encontrado.Inscripciones));
 
         var detalle = await service.ObtenerEstudianteDetalleAsync(ana.EstudianteId);
@@ -203,13 +212,15 @@ public class AcademicoTests
             await service.EliminarUsuarioAsync(cajero.UsuarioId);
             // The last active account cannot be deactivated.
             await Assert.ThrowsAsync<InvalidOperationException>(() => service.EliminarUsuarioAsync(admin.UsuarioId));
+            await service.GuardarUsuarioAsync(new Usuario { NombreCompleto = "José", UsuarioLogin = "josé" }, "Clave12345");
+            await Assert.ThrowsAsync<InvalidOperationException>(() => service.GuardarUsuarioAsync(new Usuario { NombreCompleto = "Otro", UsuarioLogin = "José" }, "Clave12345"));
         }
 
         await using (var context = db.NewContext())
         {
             var service = new AcademicoService(context);
             Assert.Equal(3100m, (await service.ObtenerConfiguracionAsync()).CostoPorCredito);
-            Assert.Equal(["admin:True", "cajero:False"], (await service.ObtenerUsuariosAsync()).Select(x => $"{x.UsuarioLogin}:{x.Activo}"));
+            Assert.Equal(["admin:True", "cajero:False", "josé:True"], (await service.ObtenerUsuariosAsync()).Select(x => $"{x.UsuarioLogin}:{x.Activo}"));
         }
     }
 

@@ -18,7 +18,7 @@ public partial class AcademicoService : IAcademicoService
 
         if (!string.IsNullOrWhiteSpace(filtro))
         {
-            var search = filtro.Trim().ToUpperInvariant();
+            var search = ToSqliteUpper(filtro.Trim());
             query = query.Where(x =>
                 x.Matricula.ToUpper().Contains(search)
                 || x.Nombres.ToUpper().Contains(search)

@@ -18,7 +18,7 @@ public partial class AcademicoService : IAcademicoService
         if (!string.IsNullOrWhiteSpace(filtro))
         {
             // Both sides are upper-cased so the name filter ignores case.
-            var search = filtro.Trim().ToUpperInvariant();
+            var search = ToSqliteUpper(filtro.Trim());
             query = query.Where(x => x.Nombre.ToUpper().Contains(search));
         }
 

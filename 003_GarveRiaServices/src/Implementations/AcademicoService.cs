@@ -36,7 +36,7 @@ public partial class AcademicoService : IAcademicoService
         var query = _context.Carreras.AsNoTracking().AsQueryable();
         if (!string.IsNullOrWhiteSpace(filtro))
         {
-            var search = filtro.Trim().ToUpperInvariant();
+            var search = ToSqliteUpper(filtro.Trim());
             query = query.Where(x => x.Codigo.ToUpper().Contains(search) || x.Nombre.ToUpper().Contains(search));
         }
 
@@ -91,7 +91,7 @@ public partial class AcademicoService : IAcademicoService
         var existeCodigo = await _context.Carreras.AnyAsync(x => x.CarreraId != carrera.CarreraId && x.Codigo.ToUpper() == codigo);
         if (existeCodigo) throw new InvalidOperationException("Ya existe una carrera con ese código.");
 
-        var normalizedName = nombre.ToUpperInvariant();
+        var normalizedName = ToSqliteUpper(nombre);
         // Names are compared upper-cased on both sides, so "Derecho" and "DERECHO" count as the
         // same programme.
         var existeNombre = await _context.Carreras.AnyAsync(x => x.CarreraId != carrera.CarreraId && x.Nombre.ToUpper() == normalizedName);
@@ -143,7 +143,7 @@ public partial class AcademicoService : IAcademicoService
         var query = _context.Materias.AsNoTracking().AsQueryable();
         if (!string.IsNullOrWhiteSpace(filtro))
         {
-            var search = filtro.Trim().ToUpperInvariant();
+            var search = ToSqliteUpper(filtro.Trim());
             query = query.Where(x => x.Codigo.ToUpper().Contains(search) || x.Nombre.ToUpper().Contains(search));
         }
 
