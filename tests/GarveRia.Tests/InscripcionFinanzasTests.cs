@@ -208,7 +208,7 @@ public class InscripcionFinanzasTests
         await service.AbrirCajaAsync(new CajaAperturaDto());
         var pago = await service.RegistrarPagoAsync(new PagoRegistrarDto { FacturaId = creada.FacturaId, Monto = 4000m, Observacion = "Primer abono" });
 
-        var porTexto = Assert.Single(await service.BuscarFacturasAsync("ana", "Todos"));
+        var porTexto = Assert.Single(await service.BuscarFacturasAsync("pérez", "Todos"));
         Assert.Equal((creada.NumeroFactura, 4000m, 11000m, "Parcial"), (porTexto.NumeroFactura, porTexto.Pagado, porTexto.BalancePendiente, porTexto.EstadoVisual));
         Assert.Single(await service.BuscarFacturasAsync(null, "parcial"));
         Assert.Empty(await service.BuscarFacturasAsync(null, "Pagada"));

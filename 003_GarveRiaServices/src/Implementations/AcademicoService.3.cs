@@ -2,6 +2,7 @@ using GarveRia.Data.Context;
 using GarveRia.Data.Entities;
 using GarveRia.Services.DTOs;
 using GarveRia.Services.Interfaces;
+using GarveRia.Services.Infrastructure;
 using Microsoft.EntityFrameworkCore;
 
 namespace GarveRia.Services.Implementations;
@@ -30,7 +31,7 @@ public partial class AcademicoService : IAcademicoService
             throw new InvalidOperationException("La duración del período académico no puede superar 550 días.");
         }
 
-        var normalizedName = ToSqliteUpper(nombre);
+        var normalizedName = SqliteText.Upper(nombre);
         // Names are compared case-insensitively against every period except this one. The current
         // row can then keep its own name when it is edited. For a new period the id is 0, so every
         // existing row is compared.
@@ -291,7 +292,7 @@ public partial class AcademicoService : IAcademicoService
             throw new InvalidOperationException("Debe completar el nombre y el usuario.");
         }
 
-        var normalizedLogin = ToSqliteUpper(usuario.UsuarioLogin);
+        var normalizedLogin = SqliteText.Upper(usuario.UsuarioLogin);
         if (await _context.Usuarios.AnyAsync(x => x.UsuarioId != usuario.UsuarioId && x.UsuarioLogin.ToUpper() == normalizedLogin))
         {
             throw new InvalidOperationException("Ya existe otro usuario con ese nombre de acceso.");

@@ -75,14 +75,6 @@ public partial class AcademicoService : IAcademicoService
 
         await _context.SaveChangesAsync();
     }
-    /// <summary>
-    /// Upper-cases ASCII letters only, as SQLite's upper() does, so a value compared in a query
-    /// with column.ToUpper() is folded the same way on both sides: "Educación" becomes
-    /// "EDUCACIóN" here and in the database, where ToUpperInvariant's "EDUCACIÓN" never matched.
-    /// </summary>
-    private static string ToSqliteUpper(string value)
-        => string.Concat(value.Select(c => c is >= 'a' and <= 'z' ? (char)(c - 'a' + 'A') : c));
-
     private static string NormalizeAcademicCode(string? value, string requiredMessage)
     {
         var normalized = (value ?? string.Empty).Trim().ToUpperInvariant();

@@ -3,6 +3,7 @@ using GarveRia.Data;
 using GarveRia.Data.Entities;
 using GarveRia.Services.DTOs;
 using GarveRia.Services.Interfaces;
+using GarveRia.Services.Infrastructure;
 
 namespace GarveRia.Services.Implementations;
 
@@ -18,7 +19,7 @@ public partial class AcademicoService : IAcademicoService
 
         if (!string.IsNullOrWhiteSpace(filtro))
         {
-            var search = ToSqliteUpper(filtro.Trim());
+            var search = SqliteText.Upper(filtro.Trim());
             query = query.Where(x =>
                 x.Matricula.ToUpper().Contains(search)
                 || x.Nombres.ToUpper().Contains(search)

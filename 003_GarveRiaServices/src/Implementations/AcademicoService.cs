@@ -3,6 +3,7 @@ using GarveRia.Data.Context;
 using GarveRia.Data.Entities;
 using GarveRia.Services.DTOs;
 using GarveRia.Services.Interfaces;
+using GarveRia.Services.Infrastructure;
 
 namespace GarveRia.Services.Implementations;
 
@@ -36,7 +37,7 @@ public partial class AcademicoService : IAcademicoService
         var query = _context.Carreras.AsNoTracking().AsQueryable();
         if (!string.IsNullOrWhiteSpace(filtro))
         {
-            var search = ToSqliteUpper(filtro.Trim());
+            var search = SqliteText.Upper(filtro.Trim());
             query = query.Where(x => x.Codigo.ToUpper().Contains(search) || x.Nombre.ToUpper().Contains(search));
         }
 
@@ -91,7 +92,7 @@ public partial class AcademicoService : IAcademicoService
         var existeCodigo = await _context.Carreras.AnyAsync(x => x.CarreraId != carrera.CarreraId && x.Codigo.ToUpper() == codigo);
         if (existeCodigo) throw new InvalidOperationException("Ya existe una carrera con ese código.");
 
-        var normalizedName = ToSqliteUpper(nombre);
+        var normalizedName = SqliteText.Upper(nombre);
         // Names are compared upper-cased on both sides, so "Derecho" and "DERECHO" count as the
         // same programme.
         var existeNombre = await _context.Carreras.AnyAsync(x => x.CarreraId != carrera.CarreraId && x.Nombre.ToUpper() == normalizedName);
@@ -143,7 +144,7 @@ public partial class AcademicoService : IAcademicoService
         var query = _context.Materias.AsNoTracking().AsQueryable();
         if (!string.IsNullOrWhiteSpace(filtro))
         {
-            var search = ToSqliteUpper(filtro.Trim());
+            var search = SqliteText.Upper(filtro.Trim());
             query = query.Where(x => x.Codigo.ToUpper().Contains(search) || x.Nombre.ToUpper().Contains(search));
         }
 

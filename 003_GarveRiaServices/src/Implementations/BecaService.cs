@@ -5,6 +5,7 @@ using GarveRia.Data.Entities;
 using GarveRia.Data.Runtime;
 using GarveRia.Services.DTOs;
 using GarveRia.Services.Interfaces;
+using GarveRia.Services.Infrastructure;
 
 namespace GarveRia.Services.Implementations;
 
@@ -36,7 +37,7 @@ public sealed class BecaService : IBecaService
 
         if (!string.IsNullOrWhiteSpace(filtro))
         {
-            var search = filtro.Trim().ToUpperInvariant();
+            var search = SqliteText.Upper(filtro.Trim());
             query = query.Where(x => x.Codigo.ToUpper().Contains(search) || x.Nombre.ToUpper().Contains(search) || x.TipoBeneficio.ToUpper().Contains(search));
         }
 
@@ -224,7 +225,7 @@ public sealed class BecaService : IBecaService
 
         if (!string.IsNullOrWhiteSpace(filtro))
         {
-            var search = filtro.Trim().ToUpper();
+            var search = SqliteText.Upper(filtro.Trim());
             query = query.Where(x =>
                 x.Matricula.ToUpper().Contains(search) ||
                 x.Nombres.ToUpper().Contains(search) ||
@@ -337,7 +338,7 @@ public sealed class BecaService : IBecaService
 
         if (!string.IsNullOrWhiteSpace(filtro))
         {
-            var search = filtro.Trim().ToUpperInvariant();
+            var search = SqliteText.Upper(filtro.Trim());
             query = query.Where(x => (x.BecaDescuento != null && (x.BecaDescuento.Codigo.ToUpper().Contains(search) || x.BecaDescuento.Nombre.ToUpper().Contains(search)))
                                      || (x.Estudiante != null && (x.Estudiante.Matricula.ToUpper().Contains(search) || x.Estudiante.Nombres.ToUpper().Contains(search) || x.Estudiante.Apellidos.ToUpper().Contains(search))));
         }

@@ -4,6 +4,7 @@ using GarveRia.Data.Entities;
 using GarveRia.Data.Runtime;
 using GarveRia.Services.DTOs;
 using GarveRia.Services.Interfaces;
+using GarveRia.Services.Infrastructure;
 
 namespace GarveRia.Services.Implementations;
 
@@ -43,7 +44,7 @@ public sealed class CreditoService : ICreditoService
 
         if (!string.IsNullOrWhiteSpace(filtro))
         {
-            var search = filtro.Trim().ToUpperInvariant();
+            var search = SqliteText.Upper(filtro.Trim());
             query = query.Where(x => x.NumeroFactura.ToUpper().Contains(search) ||
                                      x.Estudiante != null && (x.Estudiante.Matricula.ToUpper().Contains(search) ||
                                      x.Estudiante.Nombres.ToUpper().Contains(search) || x.Estudiante.Apellidos.ToUpper().Contains(search)));
@@ -129,7 +130,7 @@ public sealed class CreditoService : ICreditoService
             .AsQueryable();
         if (!string.IsNullOrWhiteSpace(filtro))
         {
-            var search = filtro.Trim().ToUpperInvariant();
+            var search = SqliteText.Upper(filtro.Trim());
             query = query.Where(x => x.NumeroCredito.ToUpper().Contains(search) || x.Factura != null && x.Factura.NumeroFactura.ToUpper().Contains(search) ||
                                      x.Estudiante != null && (x.Estudiante.Matricula.ToUpper().Contains(search) || x.Estudiante.Nombres.ToUpper().Contains(search) || x.Estudiante.Apellidos.ToUpper().Contains(search)));
         }

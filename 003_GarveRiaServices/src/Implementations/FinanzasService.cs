@@ -4,6 +4,7 @@ using GarveRia.Data.Entities;
 using GarveRia.Data.Runtime;
 using GarveRia.Services.DTOs;
 using GarveRia.Services.Interfaces;
+using GarveRia.Services.Infrastructure;
 
 namespace GarveRia.Services.Implementations;
 
@@ -54,7 +55,7 @@ public sealed class FinanzasService : IFinanzasService
 
         if (!string.IsNullOrWhiteSpace(filtro))
         {
-            var search = filtro.Trim().ToUpperInvariant();
+            var search = SqliteText.Upper(filtro.Trim());
             // The search term is upper-cased once here, and the columns are upper-cased inside the
             // query, so matching ignores case. A missing student only drops the student-field
             // matches; the invoice number can still match.
@@ -236,7 +237,7 @@ public sealed class FinanzasService : IFinanzasService
 
         if (!string.IsNullOrWhiteSpace(filtro))
         {
-            var search = filtro.Trim().ToUpperInvariant();
+            var search = SqliteText.Upper(filtro.Trim());
             query = query.Where(x =>
                 x.NumeroRecibo.ToUpper().Contains(search) ||
                 x.Factura != null && (

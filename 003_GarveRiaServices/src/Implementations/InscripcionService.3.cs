@@ -2,6 +2,7 @@ using Microsoft.EntityFrameworkCore;
 using GarveRia.Data.Entities;
 using GarveRia.Services.DTOs;
 using GarveRia.Services.Interfaces;
+using GarveRia.Services.Infrastructure;
 
 namespace GarveRia.Services.Implementations;
 
@@ -29,7 +30,7 @@ public sealed partial class InscripcionService : IInscripcionService
         {
             // Both sides are uppercased, so the match is a case-insensitive substring match. For
             // example, " ana " becomes "ANA" and matches "Mariana".
-            var search = filtro.Trim().ToUpperInvariant();
+            var search = SqliteText.Upper(filtro.Trim());
             query = query.Where(x =>
                 x.Matricula.ToUpper().Contains(search) ||
                 x.Nombres.ToUpper().Contains(search) ||

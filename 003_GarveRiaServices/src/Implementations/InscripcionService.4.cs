@@ -3,6 +3,7 @@ using GarveRia.Data;
 using GarveRia.Data.Entities;
 using GarveRia.Services.DTOs;
 using GarveRia.Services.Interfaces;
+using GarveRia.Services.Infrastructure;
 
 namespace GarveRia.Services.Implementations;
 
@@ -20,7 +21,7 @@ public sealed partial class InscripcionService : IInscripcionService
         {
             // Upper-casing both sides makes the match case-insensitive; the columns are
             // upper-cased with ToUpper so the comparison runs in the database.
-            var search = filtro.Trim().ToUpperInvariant();
+            var search = SqliteText.Upper(filtro.Trim());
 
             // The period-name test is an OR alternative to the student fields, so a search matches
             // either the student's ID and names or the academic period's name.
