@@ -4,11 +4,12 @@ using QuestPDF.Helpers;
 using QuestPDF.Infrastructure;
 using GarveRia.Services.DTOs;
 using GarveRia.Services.Interfaces;
+using static GarveRia.Services.Implementations.CreditoDocumentoService;
 
 namespace GarveRia.Services.Implementations;
 
 /// <summary>
-/// Account statement and payment agreement PDFs, in the layout of the other document services, and
+/// Account statement and payment agreement PDFs, drawn with CreditoDocumentoService's page parts, and
 /// the receivables portfolio as an Excel workbook. Stateless: App registers it as a singleton.
 /// </summary>
 public sealed class CobranzaDocumentoService : ICobranzaDocumentoService
@@ -315,16 +316,6 @@ public sealed class CobranzaDocumentoService : ICobranzaDocumentoService
         workbook.SaveAs(rutaArchivo);
     }
 
-    /// <summary>
-    /// Portrait setup of the agreement; the statement sets its own landscape page.
-    /// </summary>
-    private static void ConfigurarPagina(PageDescriptor page)
-    {
-        page.Size(PageSizes.A4);
-        page.Margin(36);
-        page.DefaultTextStyle(x => x.FontSize(9.5f));
-    }
-
     private static void DatosEstudiante(IContainer container, EstadoCuentaDetalleDto estadoCuenta)
     {
         container.Element(Tarjeta).Column(block =>
@@ -338,74 +329,4 @@ public sealed class CobranzaDocumentoService : ICobranzaDocumentoService
             block.Item().Text($"Teléfono: {estadoCuenta.Telefono} · {estadoCuenta.Email}");
         });
     }
-
-    private static void Encabezado(IContainer container, string title, string number)
-    {
-        container.Row(row =>
-        {
-            row.RelativeItem().Column(column =>
-            {
-                column.Item().Text("GARVERIA").FontSize(22).Bold().FontColor("#7C3AED");
-                column.Item().Text(title).FontSize(14).SemiBold();
-            });
-            row.ConstantItem(210).AlignRight().Column(column =>
-            {
-                column.Item().AlignRight().Text(number).FontSize(12).Bold();
-                column.Item().AlignRight().Text($"Emitido: {DateTime.Now:dd/MM/yyyy HH:mm}").FontSize(9).FontColor(Colors.Grey.Darken1);
-            });
-        });
-    }
-
-    private static void PiePagina(IContainer container)
-    {
-        container.AlignCenter().Text(text =>
-        {
-            text.Span("GARVERIA · TU CRÉDITO, TU FUTURO · Página ");
-            text.CurrentPageNumber();
-            text.Span(" de ");
-            text.TotalPages();
-        });
-    }
-
-    private static void PrepararRuta(string path)
-    {
-        if (string.IsNullOrWhiteSpace(path))
-            throw new ArgumentException("Debe indicar la ruta del documento.", nameof(path));
-
-        var directory = Path.GetDirectoryName(path);
-        if (!string.IsNullOrWhiteSpace(directory))
-            Directory.CreateDirectory(directory);
-    }
-
-    private static IContainer Tarjeta(IContainer container) =>
-        container.Border(1).BorderColor("#D8DEE9").Padding(12);
-
-    private static IContainer CeldaEncabezado(IContainer container) =>
-        container.Background("#EDE9FE").BorderBottom(1).BorderColor("#C4B5FD").PaddingVertical(6).PaddingHorizontal(4)
-            .DefaultTextStyle(x => x.SemiBold().FontColor("#312E81"));
-
-    private static IContainer CeldaCuerpo(IContainer container) =>
-        container.BorderBottom(1).BorderColor("#E5E7EB").PaddingVertical(5).PaddingHorizontal(4);
-
-    private static void Fila(TableDescriptor table, string label, string value)
-    {
-        table.Cell().Element(CeldaCuerpo).Text(label).SemiBold();
-        table.Cell().Element(CeldaCuerpo).Text(value);
-    }
-
-    private static void FilaDinero(ColumnDescriptor column, string label, decimal amount, bool bold = false)
-    {
-        column.Item().Row(row =>
-        {
-            var labelText = row.RelativeItem().Text(label);
-            var valueText = row.ConstantItem(110).AlignRight().Text(Dinero(amount));
-            if (bold)
-            {
-                labelText.SemiBold();
-                valueText.Bold();
-            }
-        });
-    }
-
-    private static string Dinero(decimal value) => $"RD$ {value:N2}";
 }

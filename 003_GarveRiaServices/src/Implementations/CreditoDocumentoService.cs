@@ -196,14 +196,14 @@ public sealed class CreditoDocumentoService : ICreditoDocumentoService
     /// Only the contract uses this portrait setup; the schedule sets its own landscape size,
     /// smaller margin and smaller font.
     /// </summary>
-    private static void ConfigurarPagina(PageDescriptor page)
+    internal static void ConfigurarPagina(PageDescriptor page)
     {
         page.Size(PageSizes.A4);
         page.Margin(36);
         page.DefaultTextStyle(x => x.FontSize(10));
     }
 
-    private static void Encabezado(IContainer container, string title, string number)
+    internal static void Encabezado(IContainer container, string title, string number)
     {
         container.Row(row =>
         {
@@ -226,7 +226,7 @@ public sealed class CreditoDocumentoService : ICreditoDocumentoService
     /// Page numbers are filled in by QuestPDF at layout time; TotalPages counts the whole document,
     /// giving text like "Página 2 de 3".
     /// </summary>
-    private static void PiePagina(IContainer container)
+    internal static void PiePagina(IContainer container)
     {
         container.AlignCenter().Text(text =>
         {
@@ -241,7 +241,7 @@ public sealed class CreditoDocumentoService : ICreditoDocumentoService
     /// Throws on null, empty or whitespace paths. A bare file name has no directory part, so
     /// nothing is created and the file is written relative to the current directory.
     /// </summary>
-    private static void PrepararRuta(string path)
+    internal static void PrepararRuta(string path)
     {
         if (string.IsNullOrWhiteSpace(path))
             throw new ArgumentException("Debe indicar la ruta del documento.", nameof(path));
@@ -251,21 +251,21 @@ public sealed class CreditoDocumentoService : ICreditoDocumentoService
             Directory.CreateDirectory(directory);
     }
 
-    private static IContainer Tarjeta(IContainer container) =>
+    internal static IContainer Tarjeta(IContainer container) =>
         container.Border(1).BorderColor("#D8DEE9").Padding(12);
 
-    private static IContainer CeldaEncabezado(IContainer container) =>
+    internal static IContainer CeldaEncabezado(IContainer container) =>
         container.Background("#EDE9FE").BorderBottom(1).BorderColor("#C4B5FD").PaddingVertical(7).PaddingHorizontal(5)
             .DefaultTextStyle(x => x.SemiBold().FontColor("#312E81"));
 
-    private static IContainer CeldaCuerpo(IContainer container) =>
+    internal static IContainer CeldaCuerpo(IContainer container) =>
         container.BorderBottom(1).BorderColor("#E5E7EB").PaddingVertical(6).PaddingHorizontal(5);
 
     /// <summary>
     /// Adds exactly two cells, filling one row of the two-column conditions table; an odd cell
     /// count elsewhere would misalign every later row.
     /// </summary>
-    private static void Fila(TableDescriptor table, string label, string value)
+    internal static void Fila(TableDescriptor table, string label, string value)
     {
         table.Cell().Element(CeldaCuerpo).Text(label).SemiBold();
         table.Cell().Element(CeldaCuerpo).Text(value);
@@ -275,7 +275,7 @@ public sealed class CreditoDocumentoService : ICreditoDocumentoService
     /// The amount column is fixed at 130 points and right-aligned so totals line up; bold applies
     /// semibold to the label and bold to the value together.
     /// </summary>
-    private static void FilaDinero(ColumnDescriptor column, string label, decimal amount, bool bold = false)
+    internal static void FilaDinero(ColumnDescriptor column, string label, decimal amount, bool bold = false)
     {
         column.Item().Row(row =>
         {
@@ -293,5 +293,5 @@ public sealed class CreditoDocumentoService : ICreditoDocumentoService
     /// N2 uses the current culture's group and decimal separators, e.g. 12345.6 becomes "RD$
     /// 12,345.60" under an English culture.
     /// </summary>
-    private static string Dinero(decimal value) => $"RD$ {value:N2}";
+    internal static string Dinero(decimal value) => $"RD$ {value:N2}";
 }
