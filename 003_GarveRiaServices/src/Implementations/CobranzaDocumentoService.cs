@@ -250,20 +250,7 @@ public sealed class CobranzaDocumentoService : ICobranzaDocumentoService
                     if (!string.IsNullOrWhiteSpace(acuerdo.Observaciones))
                         content.Item().Element(Tarjeta).Text($"Observaciones: {acuerdo.Observaciones}");
 
-                    content.Item().PaddingTop(28).Row(row =>
-                    {
-                        row.RelativeItem().Column(signature =>
-                        {
-                            signature.Item().LineHorizontal(1).LineColor("#6B7280");
-                            signature.Item().AlignCenter().Text("Firma del estudiante").FontSize(9);
-                        });
-                        row.ConstantItem(34);
-                        row.RelativeItem().Column(signature =>
-                        {
-                            signature.Item().LineHorizontal(1).LineColor("#6B7280");
-                            signature.Item().AlignCenter().Text("Representante autorizado").FontSize(9);
-                        });
-                    });
+                    content.Item().PaddingTop(28).Element(Firmas);
                 });
                 page.Footer().Element(PiePagina);
             });

@@ -73,22 +73,7 @@ public sealed class CreditoDocumentoService : ICreditoDocumentoService
                     if (!string.IsNullOrWhiteSpace(credito.Observaciones))
                         content.Item().Element(Tarjeta).Text($"Observaciones: {credito.Observaciones}");
 
-                    content.Item().PaddingTop(28).Row(row =>
-                    {
-                        row.RelativeItem().Column(signature =>
-                        {
-                            signature.Item().LineHorizontal(1).LineColor("#6B7280");
-                            signature.Item().AlignCenter().Text("Firma del estudiante").FontSize(9);
-                        });
-                        // Fixed gap keeps the two signature lines apart while each takes half the
-                        // remaining width.
-                        row.ConstantItem(34);
-                        row.RelativeItem().Column(signature =>
-                        {
-                            signature.Item().LineHorizontal(1).LineColor("#6B7280");
-                            signature.Item().AlignCenter().Text("Representante autorizado").FontSize(9);
-                        });
-                    });
+                    content.Item().PaddingTop(28).Element(Firmas);
                 });
                 page.Footer().Element(PiePagina);
             });
@@ -201,6 +186,29 @@ public sealed class CreditoDocumentoService : ICreditoDocumentoService
         page.Size(PageSizes.A4);
         page.Margin(36);
         page.DefaultTextStyle(x => x.FontSize(10));
+    }
+
+    /// <summary>
+    /// The student's and the institution's signature lines, side by side.
+    /// </summary>
+    internal static void Firmas(IContainer container)
+    {
+        container.Row(row =>
+        {
+            row.RelativeItem().Column(signature =>
+            {
+                signature.Item().LineHorizontal(1).LineColor("#6B7280");
+                signature.Item().AlignCenter().Text("Firma del estudiante").FontSize(9);
+            });
+            // Fixed gap keeps the two signature lines apart while each takes half the
+            // remaining width.
+            row.ConstantItem(34);
+            row.RelativeItem().Column(signature =>
+            {
+                signature.Item().LineHorizontal(1).LineColor("#6B7280");
+                signature.Item().AlignCenter().Text("Representante autorizado").FontSize(9);
+            });
+        });
     }
 
     internal static void Encabezado(IContainer container, string title, string number)
