@@ -298,6 +298,25 @@ public class CreditoBecaCobranzaTests
         Assert.Equal("Cancelado", Assert.Single(estado.Acuerdos).Estado);
     }
 
+    [Fact]
+    public async Task Cobranza_OneServiceForThePageVisit_SavesEveryContactAndAgreement()
+    {
+        await using var w = await World.CreateAsync();
+        // EstadoCuentaPage holds one service, so one context, for the whole visit.
+        var cobranza = w.Cobranza();
+        GestionCobranzaCrearDto Contacto(string observaciones) => new() { EstudianteId = w.EstudianteId, FacturaId = w.FacturaId, TipoContacto = "Llamada", Resultado = "Contactado", Observaciones = observaciones };
+
+        var primera = await cobranza.RegistrarGestionAsync(Contacto("Primera llamada"));
+        var segunda = await cobranza.RegistrarGestionAsync(Contacto("Segunda llamada"));
+        Assert.Equal((w.NumeroFactura, "Ana Admin"), (segunda.Factura, segunda.Usuario));
+        var acuerdo = await cobranza.CrearAcuerdoAsync(new AcuerdoPagoCrearDto { EstudianteId = w.EstudianteId, FacturaId = w.FacturaId, FechaPrimeraCuota = DateTime.Today.AddDays(7), Frecuencia = "Mensual", CantidadCuotas = 2 });
+
+        var estado = (await w.Cobranza().ObtenerEstadoCuentaAsync(w.EstudianteId))!;
+        Assert.Equal(3, estado.Gestiones.Count);
+        Assert.Contains(estado.Gestiones, x => x.GestionCobranzaId == primera.GestionCobranzaId && x.Observaciones == "Primera llamada");
+        Assert.Equal(acuerdo.AcuerdoPagoId, Assert.Single(estado.Acuerdos).AcuerdoPagoId);
+    }
+
     private static void AssertPdf(string path, params string[] expected)
     {
         using var pdf = PdfDocument.Open(path);

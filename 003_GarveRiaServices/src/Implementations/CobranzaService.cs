@@ -345,10 +345,11 @@ public sealed class CobranzaService(
         context.LogsSistema.Add(new LogSistema { Fecha = entity.FechaGestion, Modulo = "Cobranzas", Accion = "Registrar gestión", Detalle = $"{student.Matricula} · {entity.TipoContacto} · {entity.Resultado}" + (invoice is null ? string.Empty : " · " + invoice.NumeroFactura) });
         await context.SaveChangesAsync();
         // Navigation properties are set by hand after saving so the returned DTO shows the invoice
-        // number and user name without reloading the entity.
+        // number and user name without reloading the entity. The user is read tracked: the saved
+        // entity stays tracked, so an untracked copy would be attached by the next save.
         entity.Estudiante = student;
         entity.Factura = invoice;
-        entity.Usuario = await context.Usuarios.AsNoTracking().FirstOrDefaultAsync(x => x.UsuarioId == userId);
+        entity.Usuario = await context.Usuarios.FirstOrDefaultAsync(x => x.UsuarioId == userId);
         return MapManagement(entity);
     }
 
