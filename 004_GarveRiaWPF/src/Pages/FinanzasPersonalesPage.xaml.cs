@@ -64,6 +64,9 @@ public partial class FinanzasPersonalesPage : Page
     private void OpenPayments_Click(object sender, RoutedEventArgs e) => Open("Pagos");
     private void OpenBenefits_Click(object sender, RoutedEventArgs e) => Open("Becas");
     private void OpenCredits_Click(object sender, RoutedEventArgs e) => Open("Creditos");
+    private void OpenInvoices_Click(object sender, RoutedEventArgs e) => Open("Facturacion");
+    private void OpenCashDesk_Click(object sender, RoutedEventArgs e) => Open("Caja");
+    private void OpenAccountStatement_Click(object sender, RoutedEventArgs e) => Open("EstadoCuenta");
 
     private static void Open(string module)
     {
