@@ -34,6 +34,25 @@ public class DataTests
             Assert.Equal(1, await context.ConfiguracionesSistema.CountAsync());
             Assert.Equal(1, await context.PeriodosAcademicos.CountAsync());
         }
+
+        // A database from before the migrations, without the invoice due date, is brought up to date.
+        await using (var context = db.NewContext())
+        {
+            await context.Database.ExecuteSqlRawAsync("""
+                DROP INDEX "IX_Facturas_FechaVencimiento_Estado";
+                ALTER TABLE "Facturas" DROP COLUMN "FechaVencimiento";
+                DELETE FROM "SchemaMigrationHistories";
+                """);
+        }
+        await using (var context = db.NewContext())
+        {
+            await new DatabaseInitializer(context).InitializeAsync();
+        }
+        await using (var context = db.NewContext())
+        {
+            Assert.Equal(6, await context.SchemaMigrationHistories.CountAsync());
+            Assert.Empty(await context.Facturas.ToListAsync());
+        }
     }
 
     [Fact]

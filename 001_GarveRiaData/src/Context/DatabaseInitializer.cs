@@ -49,6 +49,8 @@ public class DatabaseInitializer
         await RunMigrationAsync(RequiredMigrations[0], async () =>
         {
             await EnsureFinancialSchemaAsync();
+            // The invoice repair loads full invoice rows, so the due-date column must exist first.
+            await EnsureCollectionSchemaAsync();
             await RepairFinancialStructureAsync();
         });
 
