@@ -212,6 +212,7 @@ public class AcademicoTests
             await service.EliminarUsuarioAsync(cajero.UsuarioId);
             // The last active account cannot be deactivated.
             await Assert.ThrowsAsync<InvalidOperationException>(() => service.EliminarUsuarioAsync(admin.UsuarioId));
+            await Assert.ThrowsAsync<InvalidOperationException>(() => service.GuardarUsuarioAsync(new Usuario { UsuarioId = admin.UsuarioId, NombreCompleto = "Administrador", UsuarioLogin = "admin", Activo = false }));
             await service.GuardarUsuarioAsync(new Usuario { NombreCompleto = "José", UsuarioLogin = "josé" }, "Clave12345");
             await Assert.ThrowsAsync<InvalidOperationException>(() => service.GuardarUsuarioAsync(new Usuario { NombreCompleto = "Otro", UsuarioLogin = "José" }, "Clave12345"));
         }

@@ -316,6 +316,11 @@ public partial class AcademicoService : IAcademicoService
                 throw new InvalidOperationException("El usuario seleccionado ya no existe.");
             }
 
+            if (current.Activo && !usuario.Activo && await _context.Usuarios.CountAsync(x => x.Activo) <= 1)
+            {
+                throw new InvalidOperationException("No se puede desactivar la última cuenta activa del sistema.");
+            }
+
             current.NombreCompleto = usuario.NombreCompleto;
             current.UsuarioLogin = usuario.UsuarioLogin;
             current.Activo = usuario.Activo;
