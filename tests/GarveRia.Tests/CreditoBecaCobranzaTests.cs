@@ -296,6 +296,15 @@ public class CreditoBecaCobranzaTests
         await w.Cobranza().CancelarAcuerdoAsync(acuerdo.AcuerdoPagoId, "El estudiante pidió financiamiento");
         estado = (await w.Cobranza().ObtenerEstadoCuentaAsync(w.EstudianteId))!;
         Assert.Equal("Cancelado", Assert.Single(estado.Acuerdos).Estado);
+
+        // A commitment whose date has passed raises no alert once the student owes nothing.
+        await w.ExecuteAsync(async c =>
+        {
+            foreach (var g in await c.GestionesCobranza.ToListAsync()) (g.FechaCompromisoPago, g.MontoCompromisoPago) = (DateTime.Today.AddDays(-1), 3000m);
+        });
+        Assert.Contains(await w.Cobranza().ObtenerAlertasAsync(), x => x.Tipo == "Compromiso vencido");
+        await w.Finanzas().RegistrarPagoAsync(new PagoRegistrarDto { FacturaId = w.FacturaId, Monto = 7000m });
+        Assert.Empty(await w.Cobranza().ObtenerAlertasAsync());
     }
 
     [Fact]

@@ -282,7 +282,7 @@ public sealed class CobranzaService(
 
         var latest = (await context.GestionesCobranza.AsNoTracking().Include(x => x.Estudiante).ToListAsync())
             .GroupBy(x => x.EstudianteId).Select(x => x.OrderByDescending(y => y.FechaGestion).ThenByDescending(y => y.GestionCobranzaId).First())
-            .Where(x => x.Estudiante is not null);
+            .Where(x => x.Estudiante is not null && invoices.Any(i => i.EstudianteId == x.EstudianteId && InvoiceBalance(i) > 0));
         foreach (var g in latest)
         {
             if (g.FechaCompromisoPago is { } c && c.Date < today && g.MontoCompromisoPago > 0)
