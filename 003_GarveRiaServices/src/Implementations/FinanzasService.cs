@@ -515,10 +515,13 @@ public sealed class FinanzasService : IFinanzasService
         var otherActivePaid = payment.Factura.Pagos
             .Where(x => x.PagoId != payment.PagoId && x.Anulacion is null)
             .Sum(x => x.Monto);
-        payment.Factura.BalancePendiente = Math.Max(0, payment.Factura.Total - otherActivePaid);
-        payment.Factura.Estado = payment.Factura.BalancePendiente <= 0
-            ? "Pagada"
-            : otherActivePaid > 0 ? "Parcial" : "Pendiente";
+        if (!string.Equals(payment.Factura.Estado, "Anulada", StringComparison.OrdinalIgnoreCase))
+        {
+            payment.Factura.BalancePendiente = Math.Max(0, payment.Factura.Total - otherActivePaid);
+            payment.Factura.Estado = payment.Factura.BalancePendiente <= 0
+                ? "Pagada"
+                : otherActivePaid > 0 ? "Parcial" : "Pendiente";
+        }
 
         _context.LogsSistema.Add(new LogSistema
         {
