@@ -54,6 +54,8 @@ public sealed partial class InscripcionService : IInscripcionService {
 
             var materiasQuery = _context.Materias
                 .AsNoTracking()
+                .Include(x => x.Carrera)
+                .Include(x => x.Requisitos)
                 .Where(x => !x.EsElectiva &&
                              (x.CarreraId == student.CarreraId || x.Carrera.Categoria == CarreraCategoria.FormacionGeneral));
 
@@ -112,7 +114,7 @@ public sealed partial class InscripcionService : IInscripcionService {
                 var missing = prereqs.Where(x => !passedSubjectIds.Contains(x)).ToList();
                 var prereqText = missing.Count == 0
                     ? string.Empty
-                    : string.Join(", ", missing.Select(x => map[x]));
+                    : string.Join(", ", missing.Select(x => map.TryGetValue(x, out var code) ? code : x.ToString()));
 
                 // The block message takes precedence over missing prerequisites, but
                 // Prerrequisitos still reports the missing codes either way.
