@@ -13,7 +13,7 @@ namespace GarveRia.Services.Implementations;
 public sealed class PensumPdfImportService : IPensumPdfImportService
 {
     private static readonly Regex SemesterHeadingRegex = new(
-        @"\b(?:SEMESTRE|CUATRIMESTRE|TRIMESTRE|NIVEL|CICLO)\s*(?:N[ÚU]MERO\s*)?(?<semester>\d{1,2}|I{1,3}|IV|V|VI{0,3}|IX|X|XI|XII)\b",
+        @"^(?:SEMESTRE|CUATRIMESTRE|TRIMESTRE|NIVEL|CICLO)\s*(?:N[ÚU]MERO\s*)?(?<semester>\d{1,2}|I{1,3}|IV|V|VI{0,3}|IX|X|XI|XII)\b",
         RegexOptions.IgnoreCase | RegexOptions.Compiled);
     private static readonly Regex OrdinalSemesterRegex = new(
         @"\b(?<ordinal>PRIMER(?:O)?|SEGUNDO|TERCER(?:O)?|CUARTO|QUINTO|SEXTO|S[ÉE]PTIMO|OCTAVO|NOVENO|D[ÉE]CIMO)\s+(?:SEMESTRE|CUATRIMESTRE|TRIMESTRE|NIVEL|CICLO)\b",
@@ -25,7 +25,7 @@ public sealed class PensumPdfImportService : IPensumPdfImportService
     /// </summary>
     private static readonly Regex SubjectStartRegex = new(
         @"^(?=[A-Z0-9._-]*[A-Z])(?<code>[A-Z0-9][A-Z0-9._-]{1,29})\b",
-        RegexOptions.IgnoreCase | RegexOptions.Compiled);
+        RegexOptions.Compiled);
 
     // Un sola línea.
     private static readonly Regex SemesterFirstRegex = new(
