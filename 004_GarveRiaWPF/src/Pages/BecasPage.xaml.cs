@@ -83,9 +83,9 @@ namespace GarveRia.WPF.Pages
             {
                 new Carrera { CarreraId = 0, Nombre = "Todas las carreras" }
             };
-            // Only active careers are offered, so a program tied to an inactive career finds no
-            // matching SelectedValue and the combo keeps whatever was selected before.
-            careerOptions.AddRange(careers.Where(x => x.Activa));
+            // Inactive careers are offered too, so a program tied to an inactive career still finds
+            // its matching SelectedValue.
+            careerOptions.AddRange(careers);
             CmbCarreraPrograma.ItemsSource = careerOptions;
             CmbCarreraPrograma.SelectedIndex = 0;
         }
@@ -643,8 +643,9 @@ namespace GarveRia.WPF.Pages
         }
 
         private static bool TryParseDecimal(string text, out decimal value)
-            => decimal.TryParse(text.Trim(), NumberStyles.Number, CultureInfo.CurrentCulture, out value)
-               || decimal.TryParse(text.Trim(), NumberStyles.Number, CultureInfo.InvariantCulture, out value);
+            => decimal.TryParse(text.Trim(), NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out value)
+               || decimal.TryParse(text.Trim(), NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out value)
+               || decimal.TryParse(text.Trim(), NumberStyles.Number, CultureInfo.CurrentCulture, out value);
 
         private static bool TryParseNullableDecimal(string text, out decimal? value)
         {
