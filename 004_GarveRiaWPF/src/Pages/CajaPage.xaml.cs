@@ -230,7 +230,7 @@ public partial class CajaPage : Page
             _cajaSeleccionada = cerrada;
             ModernMessageBox.Show(
                 "Caja cerrada correctamente.\n\n" +
-                $"Diferencia registrada: {Money(_cajaSeleccionada.Diferencia)}",
+                $"Diferencia registrada: {Money(cerrada.Diferencia)}",
                 "GARVERIA",
                 MessageBoxButton.OK,
                 MessageBoxImage.Information);
