@@ -159,7 +159,14 @@ public partial class CreditosPage : Page
 
         try
         {
-            _detalleActual = await _service.ObtenerDetalleAsync(credito.CreditoEstudiantilId);
+            var detalle = await _service.ObtenerDetalleAsync(credito.CreditoEstudiantilId);
+
+            if (!ReferenceEquals(GridCreditos.SelectedItem, credito))
+            {
+                return;
+            }
+
+            _detalleActual = detalle;
             MostrarDetalle();
         }
         catch (Exception ex)
