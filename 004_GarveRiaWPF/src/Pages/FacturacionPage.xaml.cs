@@ -78,7 +78,14 @@ public partial class FacturacionPage : Page
 
         try
         {
-            _detalleActual = await _service.ObtenerFacturaDetalleAsync(seleccionada.FacturaId);
+            var detalle = await _service.ObtenerFacturaDetalleAsync(seleccionada.FacturaId);
+            // A reply for an invoice that is no longer selected is discarded.
+            if (!ReferenceEquals(GridFacturas.SelectedItem, seleccionada))
+            {
+                return;
+            }
+
+            _detalleActual = detalle;
             // A missing invoice leaves the previous detail text and payments on screen, while
             // _detalleActual is now null, so export asks for a selection.
             if (_detalleActual is null)
