@@ -156,7 +156,7 @@ public partial class HistorialAcademicoPage : Page
             // replacing the grid source clears _selectedHistory.
             var studentId = _selectedStudent?.EstudianteId;
             await LoadAsync(studentId);
-            if (studentId is not null)
+            if (studentId is not null && _selectedStudent is not null)
                 await LoadDetailAsync(studentId.Value, _selectedHistory?.HistorialMateriaId);
         }
         catch (Exception ex) { ShowError("No se pudo actualizar el módulo.", ex); }
@@ -409,11 +409,11 @@ public partial class HistorialAcademicoPage : Page
     private static bool TryParseDecimal(string text, out decimal value)
     {
         // Current culture is tried first, then invariant culture as a fallback. With
-        // NumberStyles.Number, thousands separators and surrounding whitespace are accepted;
-        // currency symbols and exponents are not.
-        return decimal.TryParse(text.Trim(), System.Globalization.NumberStyles.Number,
+        // NumberStyles.Number minus AllowThousands, surrounding whitespace is accepted;
+        // thousands separators, currency symbols and exponents are not.
+        return decimal.TryParse(text.Trim(), System.Globalization.NumberStyles.Number & ~System.Globalization.NumberStyles.AllowThousands,
                    System.Globalization.CultureInfo.CurrentCulture, out value) ||
-               decimal.TryParse(text.Trim(), System.Globalization.NumberStyles.Number,
+               decimal.TryParse(text.Trim(), System.Globalization.NumberStyles.Number & ~System.Globalization.NumberStyles.AllowThousands,
                    System.Globalization.CultureInfo.InvariantCulture, out value);
     }
 
