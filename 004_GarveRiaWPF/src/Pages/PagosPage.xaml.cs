@@ -100,8 +100,9 @@ public partial class PagosPage : System.Windows.Controls.Page
         // Current culture is tried first so the value prefilled from the balance parses back
         // unchanged. The invariant fallback also accepts a dot decimal such as "1500.50" when the
         // current culture uses a comma.
-        if (!decimal.TryParse(TxtMonto.Text.Trim(), NumberStyles.Number, CultureInfo.CurrentCulture, out var monto) &&
-            !decimal.TryParse(TxtMonto.Text.Trim(), NumberStyles.Number, CultureInfo.InvariantCulture, out monto))
+        if (!decimal.TryParse(TxtMonto.Text.Trim(), NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out var monto) &&
+            !decimal.TryParse(TxtMonto.Text.Trim(), NumberStyles.Number, CultureInfo.InvariantCulture, out monto) &&
+            !decimal.TryParse(TxtMonto.Text.Trim(), NumberStyles.Number, CultureInfo.CurrentCulture, out monto))
         {
             GarveRia.WPF.UI.ModernMessageBox.Show("Escriba un monto válido.", "GARVERIA", MessageBoxButton.OK, MessageBoxImage.Warning);
             return;
