@@ -148,10 +148,12 @@ public partial class PensumPage : Page
         await ExecuteSafeAsync(async () =>
         {
             _selectedSubjectId                = selected.MateriaId;
+            BtnGuardarPrerrequisitos.IsEnabled = false;
             TxtMateriaSeleccionada.Text       = selected.Materia;
             TxtMateriaDetalle.Text            = $"{selected.Codigo} · Semestre {selected.Semestre} · {selected.Creditos} créditos";
             var candidates =
                 await _service.BuscarMateriasAsync(null, selected.CarreraId, null, true);
+            if (_selectedSubjectId != selected.MateriaId) return;
             // Only subjects from earlier semesters, other than the subject itself, are offered.
             // For a semester 1 subject the list is empty.
             candidates = candidates
@@ -161,6 +163,7 @@ public partial class PensumPage : Page
                 .ToList();
             LstPrerrequisitos.ItemsSource = candidates;
             var selectedIds = await _service.ObtenerPrerrequisitosMateriaAsync(selected.MateriaId);
+            if (_selectedSubjectId != selected.MateriaId) return;
             // Stored prerequisites that are not among the candidates stay unselected. Only what is
             // selected here is sent on save.
             LstPrerrequisitos.SelectedItems.Clear();
