@@ -216,8 +216,9 @@ public static class UiLocalizationManager
 
     /// <summary>
     /// A value counts as new source text only when it differs from both the stored original and the
-    /// last translation and is itself translatable; otherwise the stored original stays the key, so
-    /// re-applying never translates an already translated string again.
+    /// last translation and is itself translatable; a changed value that is not translatable is left
+    /// as it is. Otherwise the stored original stays the key, so re-applying never translates an
+    /// already translated string again.
     /// </summary>
     private static string? ResolveSource(string current, string? original, string? lastApplied)
     {
@@ -227,10 +228,9 @@ public static class UiLocalizationManager
         if (original is null) return current;
 
         if (!string.Equals(current, lastApplied, StringComparison.Ordinal) &&
-            !string.Equals(current, original, StringComparison.Ordinal) &&
-            _localization?.TryTranslate(current, out _) == true)
+            !string.Equals(current, original, StringComparison.Ordinal))
         {
-            return current;
+            return _localization?.TryTranslate(current, out _) == true ? current : null;
         }
 
         return original;
