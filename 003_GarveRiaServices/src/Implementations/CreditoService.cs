@@ -432,7 +432,7 @@ public sealed class CreditoService : ICreditoService
         // The credit can move back from Pagado to Activo or Mora here, because its pending balance
         // grows again.
         ActualizarEstadoCredito(credit);
-        if (payment.Factura is not null)
+        if (payment.Factura is not null && payment.Factura.Estado != "Anulada")
         {
             // The voided payment is excluded by its id, because its PagoAnulacion is only being
             // added now and the loaded navigation does not yet reflect it.
