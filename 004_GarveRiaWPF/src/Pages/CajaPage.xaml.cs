@@ -315,18 +315,24 @@ public partial class CajaPage : Page
 
     private static bool TryParseAmount(string text, out decimal amount)
     {
-        // Current culture is tried first and invariant only if that fails, so text valid in both
-        // is read the current-culture way. NumberStyles.Number allows a sign and group separators
-        // but no currency symbol, and blank text fails both, which the callers show as a warning.
+        // Current culture without group separators is tried first, then invariant, then current
+        // culture with group separators, so a dot decimal under a comma-decimal culture is not
+        // read as a group separator. NumberStyles.Number allows a sign but no currency symbol,
+        // and blank text fails all three, which the callers show as a warning.
         return decimal.TryParse(
                    text.Trim(),
-                   NumberStyles.Number,
+                   NumberStyles.Number & ~NumberStyles.AllowThousands,
                    CultureInfo.CurrentCulture,
                    out amount)
                || decimal.TryParse(
                    text.Trim(),
                    NumberStyles.Number,
                    CultureInfo.InvariantCulture,
+                   out amount)
+               || decimal.TryParse(
+                   text.Trim(),
+                   NumberStyles.Number,
+                   CultureInfo.CurrentCulture,
                    out amount);
     }
 
