@@ -500,16 +500,17 @@ public partial class CreditosPage : Page
     }
 
     /// <summary>
-    /// Reads the text with the user's culture first and falls back to the invariant culture (dot as
-    /// the decimal mark), so both local and dot-decimal entry are accepted. If the current culture
-    /// accepts the text, its reading wins and the invariant parse is never tried. Surrounding
-    /// spaces are trimmed. NumberStyles.Number allows thousands separators and a sign, so negative
+    /// Reads the text with the user's culture first, without thousands separators, then with the
+    /// invariant culture (dot as the decimal mark), then with the user's culture and its thousands
+    /// separators. So a dot decimal typed under a comma-decimal culture is not read as a thousands
+    /// separator. Surrounding spaces are trimmed. NumberStyles.Number allows a sign, so negative
     /// or zero amounts get through and are left for the service to reject.
     /// </summary>
     private static bool TryParseDecimal(string text, out decimal value)
     {
-        return decimal.TryParse(text.Trim(), NumberStyles.Number, CultureInfo.CurrentCulture, out value)
-            || decimal.TryParse(text.Trim(), NumberStyles.Number, CultureInfo.InvariantCulture, out value);
+        return decimal.TryParse(text.Trim(), NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out value)
+            || decimal.TryParse(text.Trim(), NumberStyles.Number, CultureInfo.InvariantCulture, out value)
+            || decimal.TryParse(text.Trim(), NumberStyles.Number, CultureInfo.CurrentCulture, out value);
     }
 
     private static string SelectedText(ComboBox comboBox, string defaultValue)
