@@ -418,10 +418,12 @@ public partial class EstadoCuentaPage : Page
     private static decimal? ParseOptionalDecimal(string? value)
     {
         if (string.IsNullOrWhiteSpace(value)) return null;
-        // The current culture is tried first and the invariant culture second. An amount typed
-        // either way is accepted, and the current culture wins when both would parse.
-        if (decimal.TryParse(value, NumberStyles.Number, CultureInfo.CurrentCulture, out var parsed) ||
-            decimal.TryParse(value, NumberStyles.Number, CultureInfo.InvariantCulture, out parsed))
+        // The current culture without group separators is tried first, then the invariant culture,
+        // then the current culture with group separators, so a dot decimal typed under a
+        // comma-decimal culture is not read as a group separator.
+        if (decimal.TryParse(value, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out var parsed) ||
+            decimal.TryParse(value, NumberStyles.Number, CultureInfo.InvariantCulture, out parsed) ||
+            decimal.TryParse(value, NumberStyles.Number, CultureInfo.CurrentCulture, out parsed))
             return parsed;
 
         // The exception is caught in RegistrarGestion_Click before anything is sent, so a bad
