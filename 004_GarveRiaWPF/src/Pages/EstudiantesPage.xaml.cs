@@ -160,8 +160,9 @@ public partial class EstudiantesPage : Page
 
     private async void Guardar_Click(object sender, RoutedEventArgs e)
     {
-        if (!decimal.TryParse(TxtIndice.Text.Trim(), NumberStyles.Number, CultureInfo.CurrentCulture, out var indice)
-            && !decimal.TryParse(TxtIndice.Text.Trim(), NumberStyles.Number, CultureInfo.InvariantCulture, out indice))
+        if (!decimal.TryParse(TxtIndice.Text.Trim(), NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out var indice)
+            && !decimal.TryParse(TxtIndice.Text.Trim(), NumberStyles.Number, CultureInfo.InvariantCulture, out indice)
+            && !decimal.TryParse(TxtIndice.Text.Trim(), NumberStyles.Number, CultureInfo.CurrentCulture, out indice))
         {
             ModernMessageBox.Show("Escriba un índice académico válido.", "GARVERIA", icon: MessageBoxImage.Warning);
             return;
