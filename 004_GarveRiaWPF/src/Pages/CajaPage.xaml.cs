@@ -253,10 +253,18 @@ public partial class CajaPage : Page
             return;
         }
 
+        var seleccionada = _cajaSeleccionada;
         try
         {
-            GridMovimientos.ItemsSource = await _service
-                .ObtenerMovimientosCajaAsync(_cajaSeleccionada.CajaSesionId);
+            var movimientos = await _service
+                .ObtenerMovimientosCajaAsync(seleccionada.CajaSesionId);
+            // A reply for a session that is no longer selected is discarded.
+            if (!ReferenceEquals(_cajaSeleccionada, seleccionada))
+            {
+                return;
+            }
+
+            GridMovimientos.ItemsSource = movimientos;
             TxtTituloMovimientos.Text =
                 $"Movimientos de la caja #{_cajaSeleccionada.CajaSesionId} · {_cajaSeleccionada.Estado}";
         }
