@@ -123,6 +123,8 @@ public partial class EstudiantesPage : Page
             {
                 var detail = await _service.ObtenerEstudianteDetalleAsync(selected.EstudianteId)
                     ?? throw new InvalidOperationException("El estudiante seleccionado ya no existe.");
+                // A reply for a student that is no longer selected is discarded.
+                if (!ReferenceEquals(GridEstudiantes.SelectedItem, selected)) return;
 
                 _selectedStudentId = detail.EstudianteId;
                 _estadoActual = detail.EstadoAcademico;
