@@ -427,7 +427,10 @@ namespace GarveRia.WPF.Pages
         {
             // A null detail, such as an id the service no longer returns, clears the panel instead
             // of failing.
-            _detalleActual = await _service.ObtenerDetalleAsync(assignmentId);
+            var detalle = await _service.ObtenerDetalleAsync(assignmentId);
+            // A reply for an assignment that is no longer selected is discarded.
+            if ((GridAsignaciones.SelectedItem as BecaAsignacionListaDto)?.BecaAsignacionId != assignmentId) return;
+            _detalleActual = detalle;
             if (_detalleActual is null)
             {
                 LimpiarDetalleAsignacion();
