@@ -92,7 +92,10 @@ public partial class EstadoCuentaPage : Page
     {
         try
         {
-            _currentStatement = await _service.ObtenerEstadoCuentaAsync(studentId);
+            var statement = await _service.ObtenerEstadoCuentaAsync(studentId);
+            // A reply for a student that is no longer selected is discarded.
+            if ((GridCartera.SelectedItem as CarteraEstudianteDto)?.EstudianteId != studentId) return;
+            _currentStatement = statement;
             // The agreement selection is cleared because GridAcuerdos gets a new source. Otherwise
             // export or cancel could act on an agreement from the previous statement.
             _currentAgreement = null;
