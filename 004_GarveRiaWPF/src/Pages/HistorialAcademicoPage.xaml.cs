@@ -111,7 +111,10 @@ public partial class HistorialAcademicoPage : Page
     {
         // The detail subjects are limited to the selected period when one is chosen. A null period
         // returns the whole history.
-        _detail = await _service.ObtenerDetalleEstudianteAsync(studentId, SelectedPeriodId());
+        var detail = await _service.ObtenerDetalleEstudianteAsync(studentId, SelectedPeriodId());
+        // A reply for a student that is no longer selected is discarded.
+        if (_selectedStudent?.EstudianteId != studentId) return;
+        _detail = detail;
         if (_detail is null)
         {
             ClearStudentDetail();
