@@ -185,7 +185,10 @@ public partial class InscripcionPage : Page
         await ExecuteSafeAsync(
             async () =>
             {
-                _preparation = await _service.PrepararAsync(student.EstudianteId);
+                var preparation = await _service.PrepararAsync(student.EstudianteId);
+                // A reply for a student that is no longer selected is discarded.
+                if (!ReferenceEquals(GridEstudiantes.SelectedItem, student)) return;
+                _preparation = preparation;
                 _allSubjects = _preparation.Materias.ToList();
                 _selectedSubjects.Clear();
 
@@ -460,7 +463,10 @@ public partial class InscripcionPage : Page
         await ExecuteSafeAsync(
             async () =>
             {
-                _selectedEnrollmentDetail = await _service.ObtenerDetalleAsync(selected.InscripcionId);
+                var detail = await _service.ObtenerDetalleAsync(selected.InscripcionId);
+                // A reply for an enrolment that is no longer selected is discarded.
+                if (!ReferenceEquals(GridHistorial.SelectedItem, selected)) return;
+                _selectedEnrollmentDetail = detail;
                 UpdateHistoryActions();
             },
             "No se pudo cargar el detalle de la inscripción.");
