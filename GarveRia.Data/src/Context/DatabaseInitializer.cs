@@ -335,9 +335,9 @@ IF NOT EXISTS (SELECT 1 FROM sys.indexes WHERE name = N'IX_ConfiguracionesSistem
                 // while the source is open.
                 source.BackupDatabase(destination);
 
-                await using var checkpoint2 = destination.CreateCommand();
-                checkpoint2.CommandText = "PRAGMA integrity_check;";
-                var integrity = Convert.ToString(await checkpoint2.ExecuteScalarAsync()) ?? string.Empty;
+                await using var integrityCheck = destination.CreateCommand();
+                integrityCheck.CommandText = "PRAGMA integrity_check;";
+                var integrity = Convert.ToString(await integrityCheck.ExecuteScalarAsync()) ?? string.Empty;
                 if (!string.Equals(integrity, "ok", StringComparison.OrdinalIgnoreCase))
                     throw new InvalidDataException("La copia previa a la migración no superó la verificación de integridad SQLite.");
             }
@@ -1477,11 +1477,11 @@ END;
         {
             // Both passed and failed graded courses count toward the index. Retired, incomplete
             // and enrolled courses do not.
-            var approved = histories
+            var graded = histories
                 .Where(x => x.EstudianteId == student.EstudianteId && x.Estado is "Aprobada" or "Reprobada")
                 .ToList();
-            var credits = approved.Sum(x => Math.Max(0, x.Creditos));
-            var points = approved.Sum(x => Math.Max(0m, x.PuntosCalidad));
+            var credits = graded.Sum(x => Math.Max(0, x.Creditos));
+            var points = graded.Sum(x => Math.Max(0m, x.PuntosCalidad));
             // For example, 10.50 points over 3 credits plus 16.00 over 4 credits gives 26.50 / 7 =
             // 3.79. With no credits the index is 0, and the result is capped to 0..4.
             student.IndiceAcademico = credits <= 0 ? 0m : Math.Clamp(Math.Round(points / credits, 2), 0m, 4m);

@@ -14,7 +14,9 @@ public partial class AcademicoService : IAcademicoService
 
     public Task<List<Estudiante>> ObtenerEstudiantesAsync() => _context.Estudiantes.AsNoTracking().Include(x => x.Carrera).OrderBy(x => x.Apellidos).ThenBy(x => x.Nombres).ToListAsync();
 
-    // These jobs are done by the pieces under other names: .5 (students), .9 (detail), .6 (periods), .7 (pensum import).
+    // These jobs are done by the pieces under other names: AcademicoService.Listados.cs (students),
+    // AcademicoService.Estudiantes.cs (detail), AcademicoService.Periodos.cs (periods) and
+    // AcademicoService.PensumImportado.cs (pensum import).
     public Task<List<EstudianteListaDto>> BuscarEstudiantesAsync(string? filtro = null, string? estado = null, int? carreraId = null) => GetEstudiantesAsync(filtro, estado, carreraId);
     public Task<EstudianteDetalleDto?> ObtenerEstudianteDetalleAsync(int estudianteId) => ObtenerEstudiantePorIdAsync(estudianteId);
     public Task<List<PeriodoListaDto>> BuscarPeriodosAsync(string? filtro = null) => ObtenerPeriodosAsync(filtro);

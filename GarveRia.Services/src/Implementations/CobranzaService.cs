@@ -562,12 +562,12 @@ public sealed class CobranzaService(
                 }
                 continue;
             }
-            var coveredInvoice = InvoiceBalance(agreement.Factura);
+            var invoiceBalance = InvoiceBalance(agreement.Factura);
             // The amount paid toward the agreement is inferred from how far the invoice balance
             // has dropped since the agreement was created, clamped to 0..MontoAcordado. Example:
             // BalanceFacturaAlCrear 1000 and a current invoice balance of 600 give 400 paid.
             // Voiding a payment raises the balance again, which lowers this figure.
-            var cumulativePaid = Math.Clamp(agreement.BalanceFacturaAlCrear - coveredInvoice, 0, agreement.MontoAcordado);
+            var cumulativePaid = Math.Clamp(agreement.BalanceFacturaAlCrear - invoiceBalance, 0, agreement.MontoAcordado);
             var remainingCredit = cumulativePaid;
             // The paid amount fills installments strictly in NumeroCuota order. Continuing the
             // example with four installments of 250: installment 1 is Pagada with 250, installment

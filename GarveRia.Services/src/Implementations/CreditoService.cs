@@ -343,8 +343,8 @@ public sealed class CreditoService : ICreditoService
             var mora = Math.Min(pending, moraPending); pending -= mora;
             var interest = Math.Min(pending, interestPending); pending -= interest;
             var capital = Math.Min(pending, capitalPending); pending -= capital;
-            var app = mora + interest + capital;
-            if (app <= 0) continue;
+            var appliedTotal = mora + interest + capital;
+            if (appliedTotal <= 0) continue;
 
             installment.MoraPagada += mora;
             installment.InteresPagado += interest;
@@ -353,7 +353,7 @@ public sealed class CreditoService : ICreditoService
             _context.CreditoPagoAplicaciones.Add(new CreditoPagoAplicacion
             {
                 CreditoEstudiantilId = credit.CreditoEstudiantilId, CreditoCuotaId = installment.CreditoCuotaId, PagoId = payment.PagoId,
-                Fecha = now, MontoCapital = capital, MontoInteres = interest, MontoMora = mora, MontoTotal = app
+                Fecha = now, MontoCapital = capital, MontoInteres = interest, MontoMora = mora, MontoTotal = appliedTotal
             });
         }
         // Less than one cent may remain because of rounding. Anything larger aborts, and the
@@ -404,12 +404,12 @@ public sealed class CreditoService : ICreditoService
         // Payments must be voided newest first, with ties on Fecha broken by PagoId. Reversing an
         // earlier payment while later ones remain would leave the later applications based on
         // amounts that no longer apply.
-        var paymentsAfter = await _context.CreditoPagoAplicaciones
+        var hasLaterPayments = await _context.CreditoPagoAplicaciones
             .AsNoTracking()
             .Include(x => x.Pago).ThenInclude(x => x!.Anulacion)
             .Where(x => x.CreditoEstudiantilId == credit.CreditoEstudiantilId && x.PagoId != pagoId && x.Pago != null && x.Pago.Anulacion == null && (x.Pago.Fecha > payment.Fecha || (x.Pago.Fecha == payment.Fecha && x.PagoId > pagoId)))
             .AnyAsync();
-        if (paymentsAfter) throw new InvalidOperationException("Para conservar la secuencia de amortización, primero debe anular los pagos posteriores de este crédito.");
+        if (hasLaterPayments) throw new InvalidOperationException("Para conservar la secuencia de amortización, primero debe anular los pagos posteriores de este crédito.");
 
         // Each application records exactly what it added to the installment, so subtracting those
         // amounts restores the installment's paid figures. The clamp keeps them from going below

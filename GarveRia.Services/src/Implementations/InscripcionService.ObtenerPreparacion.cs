@@ -69,7 +69,7 @@ public sealed partial class InscripcionService : IInscripcionService {
 
             var offeredSubjects = await materiasQuery.ToListAsync();
 
-            var moodlePanelId = student.Usuario.MoodleUserId;
+            var moodleUserId = student.Usuario.MoodleUserId;
 
             // Passed subjects combine approved grades with approved history rows. Union removes
             // duplicates.
@@ -80,8 +80,8 @@ public sealed partial class InscripcionService : IInscripcionService {
                 .Union(
                     _context.HistorialesAcademicos
                         .AsNoTracking()
-                        .Where(x => moodlePanelId != null 
-                                 && x.MoodleUserId == moodlePanelId 
+                        .Where(x => moodleUserId != null 
+                                 && x.MoodleUserId == moodleUserId 
                                  && x.Aprobado)
                         .Select(x => x.MateriaId != null ? x.MateriaId.Value 
                                : x.Materia != null ? x.Materia.MateriaId 
