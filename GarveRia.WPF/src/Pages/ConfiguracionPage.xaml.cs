@@ -171,8 +171,8 @@ public partial class ConfiguracionPage : Page
     {
         try
         {
-            var dll = GetAppSettingsPath();
-            var json = File.ReadAllText(dll);
+            var settingsPath = GetAppSettingsPath();
+            var json = File.ReadAllText(settingsPath);
             // An input of just "null" parses to null and is replaced by an empty object. A missing
             // or invalid file throws and is reported by the catch.
             JsonNode root = JsonNode.Parse(json) ?? new JsonObject();
@@ -184,7 +184,7 @@ public partial class ConfiguracionPage : Page
             root["ConnectionStrings"]!["DefaultConnection"] = TxtConnectionString.Text.Trim();
             // Rewrites the whole file indented. Comments or trailing commas would already have
             // made the parse fail.
-            File.WriteAllText(dll, root.ToJsonString(new System.Text.Json.JsonSerializerOptions { WriteIndented = true }));
+            File.WriteAllText(settingsPath, root.ToJsonString(new System.Text.Json.JsonSerializerOptions { WriteIndented = true }));
             ModernMessageBox.Show("Conexión guardada. Reinicie GARVERIA para aplicar el cambio.", "GARVERIA", MessageBoxButton.OK, MessageBoxImage.Information);
         }
         catch (Exception ex)
@@ -339,8 +339,8 @@ public partial class ConfiguracionPage : Page
     {
         try
         {
-            var dll = GetAppSettingsPath();
-            var json = File.ReadAllText(dll);
+            var settingsPath = GetAppSettingsPath();
+            var json = File.ReadAllText(settingsPath);
             var root = JsonNode.Parse(json);
             // A missing section or key, or an unreadable file, yields an empty string. That empty
             // string then means the default SQLite path when testing.

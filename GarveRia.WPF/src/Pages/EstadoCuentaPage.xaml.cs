@@ -109,7 +109,7 @@ public partial class EstadoCuentaPage : Page
             var detail = _currentStatement;
             TxtEstudianteDetalle.Text = $"{detail.Estudiante} · {detail.Matricula}";
             TxtResumenDetalle.Text =
-                $"{detail.Carrera} · Tel. {EmptyAsDash(detail.Telefono)} · {EmptyAsDash(detail.Email)}\n" +
+                $"{detail.Carrera} · Tel. {EmptyAsNotRegistered(detail.Telefono)} · {EmptyAsNotRegistered(detail.Email)}\n" +
                 $"Cargos {Money(detail.TotalCargos)} · Beneficios {Money(detail.TotalBeneficios)} · " +
                 $"Pagado {Money(detail.TotalPagado)} · Balance {Money(detail.BalancePendiente)} · Vencido {Money(detail.BalanceVencido)}";
             TxtRiesgoDetalle.Text = detail.NivelRiesgo.ToUpperInvariant();
@@ -446,7 +446,7 @@ public partial class EstadoCuentaPage : Page
     /// <summary>
     /// Missing phone or email is shown as "No registrado", not as a dash.
     /// </summary>
-    private static string EmptyAsDash(string? value) =>
+    private static string EmptyAsNotRegistered(string? value) =>
         string.IsNullOrWhiteSpace(value) ? "No registrado" : value;
 
     /// <summary>

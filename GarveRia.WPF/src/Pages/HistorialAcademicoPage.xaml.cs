@@ -81,12 +81,12 @@ public partial class HistorialAcademicoPage : Page
 
         // The summary cards follow the period filter only. The search text, program and status do
         // not affect them.
-        var resume = await _service.ObtenerResumenGeneralAsync(SelectedPeriodId());
-        TxtTotalEstudiantes.Text = resume.EstudiantesConHistorial.ToString("N0");
-        TxtPendientes.Text = resume.CalificacionesPendientes.ToString("N0");
-        TxtAprobadas.Text = resume.MateriasAprobadas.ToString("N0");
-        TxtReprobadas.Text = resume.MateriasReprobadas.ToString("N0");
-        TxtIndicePromedio.Text = resume.IndicePromedio.ToString("N2");
+        var summary = await _service.ObtenerResumenGeneralAsync(SelectedPeriodId());
+        TxtTotalEstudiantes.Text = summary.EstudiantesConHistorial.ToString("N0");
+        TxtPendientes.Text = summary.CalificacionesPendientes.ToString("N0");
+        TxtAprobadas.Text = summary.MateriasAprobadas.ToString("N0");
+        TxtReprobadas.Text = summary.MateriasReprobadas.ToString("N0");
+        TxtIndicePromedio.Text = summary.IndicePromedio.ToString("N2");
 
         // A student id passed in wins over the current selection. If neither exists, the id is 0,
         // no row matches, and the detail panel is cleared.
