@@ -161,13 +161,13 @@ public sealed class FinanzasService : IFinanzasService
         // Financing interest comes from credits that are active, in arrears or paid off. It is
         // reported on its own as CargoFinanciamiento and is never added to Total or to the balance
         // here.
-        var creditoEstudiantil = await _context.CreditosEstudiantiles
+        var interesesFinanciamiento = await _context.CreditosEstudiantiles
             .AsNoTracking()
             .Where(x => x.FacturaId == invoice.FacturaId && (x.Estado == "Activo" || x.Estado == "Mora" || x.Estado == "Pagado"))
             .Select(x => x.InteresTotal)
             .ToListAsync()
             .ConfigureAwait(false);
-        var cargoFinanciamiento = creditoEstudiantil.Sum();
+        var cargoFinanciamiento = interesesFinanciamiento.Sum();
         // A voided invoice always reports a zero balance, whatever was paid on it.
         var esAnulada = string.Equals(invoice.Estado, "Anulada", StringComparison.OrdinalIgnoreCase);
 
@@ -470,10 +470,10 @@ public sealed class FinanzasService : IFinanzasService
 
         // Payments that are tied to a credit application must be voided from the credit module so
         // its schedule stays consistent.
-        var creditoPaymentOwnsInvoice = await _context.CreditoPagoAplicaciones
+        var paymentBelongsToCredit = await _context.CreditoPagoAplicaciones
             .AnyAsync(x => x.PagoId == payment.PagoId)
             .ConfigureAwait(false);
-        if (creditoPaymentOwnsInvoice)
+        if (paymentBelongsToCredit)
         {
             throw new InvalidOperationException("Este pago pertenece a un crédito. Debe anularlo desde el módulo Créditos para restaurar correctamente la tabla de amortización.");
         }

@@ -64,11 +64,11 @@ public sealed class HistorialAcademicoService : IHistorialAcademicoService
 
         // Totals count only active subjects, grouped per career. A career with none maps to 0,
         // which yields 0 progress instead of a division by zero.
-        var careerTotals = await _context.Materias.AsNoTracking()
+        var activeSubjectCredits = await _context.Materias.AsNoTracking()
             .Where(x => x.Activa)
             .Select(x => new { x.CarreraId, x.Creditos })
             .ToListAsync();
-        var careerCreditTotals = careerTotals
+        var careerCreditTotals = activeSubjectCredits
             .GroupBy(x => x.CarreraId)
             .ToDictionary(x => x.Key, x => x.Sum(y => y.Creditos));
 

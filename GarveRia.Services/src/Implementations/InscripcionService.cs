@@ -707,7 +707,7 @@ WHERE p.activo = 1
 
         // The invoice query is skipped when there are no enrollments, and the billed total then
         // sums to 0.
-        var acreditaciones = enrollmentIds.Count == 0
+        var totalesFacturas = enrollmentIds.Count == 0
             ? new List<decimal>()
             : await _context.Facturas
                 .AsNoTracking()
@@ -723,7 +723,7 @@ WHERE p.activo = 1
             InscripcionesActivas = inscripciones.Count,
             EstudiantesInscritos = inscripciones.Select(x => x.EstudianteId).Distinct().Count(),
             CreditosInscritos = inscripciones.Sum(x => x.TotalCreditos),
-            TotalFacturado = acreditaciones.Sum()
+            TotalFacturado = totalesFacturas.Sum()
         };
     }
 

@@ -116,8 +116,8 @@ public sealed class PersonalBackupService : IPersonalBackupService
 
         try
         {
-            var sourceConnection = _context.Database.GetDbConnection().ConnectionString;
-            await CreateSqliteSnapshotAsync(sourceConnection, snapshotPath);
+            var sourceConnectionString = _context.Database.GetDbConnection().ConnectionString;
+            await CreateSqliteSnapshotAsync(sourceConnectionString, snapshotPath);
             await EnsureDatabaseIntegrityAsync(snapshotPath);
 
             var databaseHash = await ComputeSha256Async(snapshotPath);
@@ -477,8 +477,8 @@ public sealed class PersonalBackupService : IPersonalBackupService
 
     private string ResolveDatabasePath()
     {
-        var connection = _context.Database.GetDbConnection().ConnectionString;
-        var builder = new SqliteConnectionStringBuilder(connection);
+        var connectionString = _context.Database.GetDbConnection().ConnectionString;
+        var builder = new SqliteConnectionStringBuilder(connectionString);
 
         if (string.IsNullOrWhiteSpace(builder.DataSource))
         {

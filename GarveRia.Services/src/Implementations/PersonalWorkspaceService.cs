@@ -369,7 +369,7 @@ public sealed class PersonalWorkspaceService : IPersonalWorkspaceService
         var nextDue = await GetNextDueAsync(studentId, invoices);
         // Payments that have an annulment record are excluded from both the paid total and the
         // movement list.
-        decimal payed = payments.Where(x => x.Anulacion is null).Sum(x => x.Monto);
+        decimal paid = payments.Where(x => x.Anulacion is null).Sum(x => x.Monto);
         var movements = new List<PersonalFinanceMovementDto>();
         movements.AddRange(invoices.Select(x => new PersonalFinanceMovementDto
         {
@@ -403,7 +403,7 @@ public sealed class PersonalWorkspaceService : IPersonalWorkspaceService
         {
             TienePerfil = true,
             TotalFacturado = invoices.Sum(x => x.Total),
-            TotalPagado = payed,
+            TotalPagado = paid,
             BeneficiosAplicados = benefits.Sum(x => x.MontoAplicado),
             BalancePendiente = invoices.Sum(x => Math.Max(0m, x.BalancePendiente)),
             FinanciamientoPendiente = credits.Sum(x => Math.Max(0m, x.SaldoPendiente)),
