@@ -119,13 +119,11 @@ WHERE p.activo = 1
   AND p.materia_id IN ({(subjectIds.Count == 0 ? "0" : string.Join(",", subjectIds))})")
             .ToListAsync();
 
-        // Aprobada and Regular both count as passed here, whereas CrearInscripcionAsync accepts
-        // only Aprobada; a subject whose prerequisite is only Regular shows as enabled here and is
-        // rejected on creation.
+        // Only Aprobada counts as passed, as in CrearInscripcionAsync, so a subject shown as
+        // enabled here is not rejected on creation for its prerequisites.
         var passedSubjects = await _context.HistorialMaterias
             .AsNoTracking()
-            .Where(x => x.EstudianteId == estudianteId &&
-                        (x.Estado == "Aprobada" || x.Estado == "Regular"))
+            .Where(x => x.EstudianteId == estudianteId && x.Estado == "Aprobada")
             .Select(x => x.MateriaId)
             .ToHashSetAsync();
 
