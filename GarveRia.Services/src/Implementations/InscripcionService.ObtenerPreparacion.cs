@@ -100,7 +100,7 @@ public sealed partial class InscripcionService : IInscripcionService {
             var occupancy = await _context.Inscripciones
                 .AsNoTracking()
                 .Where(x => x.PeriodoAcademicoId == period.PeriodoAcademicoId && x.Estado != "Anulada")
-                .SelectMany(x => x.Items, (inscription, item) => new OccupancyRow(item.MateriaId, item.Seccion))
+                .SelectMany(x => x.Items, (inscription, item) => new OccupancyRow(item.MateriaId, item.Seccion, item.Modalidad, item.HorarioJson))
                 .ToListAsync();
 
             var map = offeredSubjects.ToDictionary(x => x.MateriaId, x => x.Codigo);
